@@ -363,7 +363,7 @@ public class Plugin : BaseUnityPlugin
         var mesh = Assets.LoadMesh("trough", 1.21f);
         if (!mesh) return;
 
-        var look = new PieceLook("trough", friction: 1, roughness: 0.6f, ground: "ironchest");
+        var look = new PieceLook("trough", brightness: 1, shine: 0.6f, templateName: "ironchest");
         var prefab = custom.PiecePrefab!;
         // Rebuild must run before the AddBox calls, because it destroys every child of the prefab
         // and would take the collider objects with it.
@@ -577,7 +577,7 @@ public class Plugin : BaseUnityPlugin
         var mesh = Assets.LoadMesh("lick", 1f);
         if (!mesh) return;
 
-        var look = new PieceLook("lick", friction: 1, roughness: 0, ground: "ironchest");
+        var look = new PieceLook("lick", brightness: 1, shine: 0, templateName: "ironchest");
         var prefab = custom.PiecePrefab!;
         Rebuild(prefab, mesh, look.Material);
 
@@ -629,7 +629,7 @@ public class Plugin : BaseUnityPlugin
         var mesh = Assets.LoadMesh("post", 1f);
         if (!mesh) return;
 
-        var look = new PieceLook("post", friction: 1, roughness: 0.6f, ground: "ironchest");
+        var look = new PieceLook("post", brightness: 1, shine: 0.6f, templateName: "ironchest");
         var prefab = custom.PiecePrefab!;
         Rebuild(prefab, mesh, look.Material);
 
@@ -681,7 +681,7 @@ public class Plugin : BaseUnityPlugin
         var mesh = Assets.LoadMesh("rack", 2f);
         if (!mesh) return;
 
-        var look = new PieceLook("rack", friction: 1, roughness: 0.6f, ground: "ironchest");
+        var look = new PieceLook("rack", brightness: 1, shine: 0.6f, templateName: "ironchest");
         var prefab = custom.PiecePrefab!;
         Rebuild(prefab, mesh, look.Material);
 
