@@ -1,0 +1,31 @@
+// Stand-in for BepInEx's logging: each line goes to the console as "[Level:Source] text" and is kept in Logger.Lines.
+using System;
+using System.Collections.Generic;
+
+namespace BepInEx.Logging
+{
+    /// <summary>Every line written by any log source, in order, for the host and tests to read.</summary>
+    public static class Logger
+    {
+        public static readonly List<string> Lines = new List<string>();
+
+        internal static void Write(string level, string source, object data)
+        {
+            string line = "[" + level + ":" + source + "] " + data;
+            lock (Lines) Lines.Add(line);
+            Console.WriteLine(line);
+        }
+    }
+
+    public class ManualLogSource
+    {
+        public string SourceName { get; }
+
+        public ManualLogSource(string sourceName) => SourceName = sourceName;
+
+        public void LogDebug(object data) => Logger.Write("Debug", SourceName, data);
+        public void LogInfo(object data) => Logger.Write("Info", SourceName, data);
+        public void LogWarning(object data) => Logger.Write("Warning", SourceName, data);
+        public void LogError(object data) => Logger.Write("Error", SourceName, data);
+    }
+}

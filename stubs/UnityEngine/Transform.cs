@@ -1,0 +1,171 @@
+// Stand-in for UnityEngine's Transform: a real hierarchy with local and world position, rotation and scale.
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum Space { World = 0, Self = 1 }
+
+    public class Transform : Component, IEnumerable
+    {
+        internal Transform m_parent;
+        internal readonly List<Transform> m_children = new List<Transform>();
+        Vector3 m_localPosition = Vector3.zero;
+        Quaternion m_localRotation = Quaternion.identity;
+        Vector3 m_localScale = Vector3.one;
+
+        internal Transform() { }
+
+        public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
+        public Quaternion localRotation { get => m_localRotation; set => m_localRotation = Quaternion.Normalize(value); }
+        public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
+        public Vector3 localEulerAngles { get => m_localRotation.eulerAngles; set => m_localRotation = Quaternion.Euler(value); }
+
+        public Vector3 position
+        {
+            get => m_parent == null ? m_localPosition : m_parent.localToWorldMatrix.MultiplyPoint3x4(m_localPosition);
+            set => m_localPosition = m_parent == null ? value : m_parent.worldToLocalMatrix.MultiplyPoint3x4(value);
+        }
+
+        public Quaternion rotation
+        {
+            get => m_parent == null ? m_localRotation : m_parent.rotation * m_localRotation;
+            set => localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value;
+        }
+
+        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+
+        // The product of the scales down the chain (exact when no parent is both turned and unevenly scaled).
+        public Vector3 lossyScale => m_parent == null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
+
+        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
+        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+
+        public Matrix4x4 localToWorldMatrix
+        {
+            get
+            {
+                var local = Matrix4x4.TRS(m_localPosition, m_localRotation, m_localScale);
+                return m_parent == null ? local : m_parent.localToWorldMatrix * local;
+            }
+        }
+        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+
+        public Vector3 TransformPoint(Vector3 position) => localToWorldMatrix.MultiplyPoint3x4(position);
+        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
+        public Vector3 InverseTransformPoint(Vector3 position) => worldToLocalMatrix.MultiplyPoint3x4(position);
+        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
+        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
+        public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
+        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
+        public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
+        public Vector3 TransformVector(Vector3 vector) => localToWorldMatrix.MultiplyVector(vector);
+        public Vector3 InverseTransformVector(Vector3 vector) => worldToLocalMatrix.MultiplyVector(vector);
+
+        public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
+        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
+        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation) { position = this.position; rotation = this.rotation; }
+
+        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
+        public void Translate(Vector3 translation, Space relativeTo) =>
+            position += relativeTo == Space.World ? translation : TransformDirection(translation);
+        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
+        public void Rotate(Vector3 eulers, Space relativeTo)
+        {
+            var q = Quaternion.Euler(eulers);
+            if (relativeTo == Space.Self) localRotation = m_localRotation * q;
+            else rotation = q * rotation;
+        }
+        public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle), Space.Self);
+        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
+        public void Rotate(Vector3 axis, float angle, Space relativeTo)
+        {
+            if (relativeTo == Space.Self) localRotation = m_localRotation * Quaternion.AngleAxis(angle, axis);
+            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
+        }
+        public void RotateAround(Vector3 point, Vector3 axis, float angle)
+        {
+            var q = Quaternion.AngleAxis(angle, axis);
+            position = point + q * (position - point);
+            rotation = q * rotation;
+        }
+        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
+        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
+        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
+        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
+        {
+            var d = worldPosition - position;
+            if (d.sqrMagnitude > 1e-10f) rotation = Quaternion.LookRotation(d, worldUp);
+        }
+
+        // --- hierarchy ---
+
+        public Transform parent { get => m_parent; set => SetParent(value, true); }
+        public Transform root { get { var t = this; while (t.m_parent != null) t = t.m_parent; return t; } }
+        public int childCount => m_children.Count;
+        public Transform GetChild(int index) => m_children[index];
+        public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
+        public int GetSiblingIndex() => m_parent == null ? 0 : m_parent.m_children.IndexOf(this);
+        public void SetSiblingIndex(int index)
+        {
+            if (m_parent == null) return;
+            var list = m_parent.m_children;
+            list.Remove(this);
+            list.Insert(Mathf.Clamp(index, 0, list.Count), this);
+        }
+        public void SetAsFirstSibling() => SetSiblingIndex(0);
+        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+        public bool IsChildOf(Transform parent)
+        {
+            for (var t = this; t != null; t = t.m_parent) if (t == parent) return true;
+            return false;
+        }
+        public void DetachChildren() { foreach (var c in m_children.ToArray()) c.SetParent(null, true); }
+
+        // A direct child by name, or a path of names "a/b/c".
+        public Transform Find(string n)
+        {
+            var t = this;
+            foreach (var part in n.Split('/'))
+            {
+                if (part.Length == 0) continue;
+                Transform next = null;
+                foreach (var c in t.m_children)
+                    if (!c.m_destroyed && c.name == part) { next = c; break; }
+                if (next == null) return null;
+                t = next;
+            }
+            return t;
+        }
+
+        public void SetParent(Transform parent) => SetParent(parent, true);
+        public void SetParent(Transform parent, bool worldPositionStays)
+        {
+            if (parent == m_parent || m_destroyed) return;
+            if (parent != null && parent.IsChildOf(this)) return;
+            bool was = m_gameObject.activeInHierarchy;
+            Vector3 pos = position, scale = lossyScale;
+            Quaternion rot = rotation;
+            m_parent?.m_children.Remove(this);
+            m_parent = parent;
+            parent?.m_children.Add(this);
+            if (worldPositionStays)
+            {
+                position = pos;
+                rotation = rot;
+                var ps = parent == null ? Vector3.one : parent.lossyScale;
+                m_localScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
+            }
+            Engine.ActiveChanged(m_gameObject, was);
+        }
+        static float Div(float a, float b) => b == 0f ? 0f : a / b;
+
+        // Used by Destroy: leaves the parent without any activation change.
+        internal void Detach()
+        {
+            m_parent?.m_children.Remove(this);
+            m_parent = null;
+        }
+    }
+}
