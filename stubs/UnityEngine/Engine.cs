@@ -52,15 +52,15 @@ namespace UnityEngine
                 DestroyNow(d.Key);
             }
 
-            behaviours.RemoveAll(b => b.m_destroyed);
-            objects.RemoveAll(o => o.m_destroyed);
-            Colliders.RemoveAll(c => c.m_destroyed);
+            behaviours.RemoveAll(b => b._destroyed);
+            objects.RemoveAll(o => o._destroyed);
+            Colliders.RemoveAll(c => c._destroyed);
             var snapshot = behaviours.ToArray();
 
             foreach (var mb in snapshot)
             {
-                if (mb.m_started || !mb.m_awoken || !mb.isActiveAndEnabled) continue;
-                mb.m_started = true;
+                if (mb._started || !mb._awoken || !mb.isActiveAndEnabled) continue;
+                mb._started = true;
                 var result = Call(mb, "Start");
                 if (result is IEnumerator routine && mb.isActiveAndEnabled) StartCoroutine(mb, routine);
             }
@@ -73,7 +73,7 @@ namespace UnityEngine
                 int guard = 0;
                 while (!inv.Cancelled && inv.Next <= Now + 1e-9 && guard++ < 10000)
                 {
-                    if (inv.Owner.m_destroyed) { inv.Cancelled = true; break; }
+                    if (inv.Owner._destroyed) { inv.Cancelled = true; break; }
                     if (inv.Rate <= 0f) inv.Cancelled = true;
                     else inv.Next += inv.Rate;
                     Call(inv.Owner, inv.Method);
@@ -84,7 +84,7 @@ namespace UnityEngine
             foreach (var co in coroutines.ToArray())
             {
                 if (co.m_done || co.m_frame == Time.frameCount) continue;
-                if (co.m_owner.m_destroyed) { Finish(co); continue; }
+                if (co.m_owner._destroyed) { Finish(co); continue; }
                 if (co.m_waitFor != null && !co.m_waitFor.m_done) continue;
                 if (Now + 1e-9 < co.m_resumeAt) continue;
                 co.m_waitFor = null;
@@ -95,7 +95,7 @@ namespace UnityEngine
         static void Run(MonoBehaviour[] snapshot, string message)
         {
             foreach (var mb in snapshot)
-                if (mb.m_started && !mb.m_destroyed && mb.isActiveAndEnabled) Call(mb, message);
+                if (mb._started && !mb._destroyed && mb.isActiveAndEnabled) Call(mb, message);
         }
 
         internal static void Register(Object o)
@@ -105,7 +105,7 @@ namespace UnityEngine
             if (o is Collider c) Colliders.Add(c);
         }
 
-        internal static IEnumerable<GameObject> LiveObjects() => objects.Where(o => !o.m_destroyed).ToArray();
+        internal static IEnumerable<GameObject> LiveObjects() => objects.Where(o => !o._destroyed).ToArray();
 
         // --- messages ---
 
@@ -155,15 +155,15 @@ namespace UnityEngine
 
         internal static void WakeComponent(Component c)
         {
-            if (c.m_destroyed) return;
-            if (!c.m_awoken)
+            if (c._destroyed) return;
+            if (!c._awoken)
             {
-                c.m_awoken = true;
+                c._awoken = true;
                 if (c is MonoBehaviour awake) Call(awake, "Awake");
             }
-            if (c is Behaviour b && !b.m_destroyed && b.m_enabled && !b.m_enableSent && b.m_gameObject.activeInHierarchy)
+            if (c is Behaviour b && !b._destroyed && b._enabled && !b._enableSent && b._gameObject.activeInHierarchy)
             {
-                b.m_enableSent = true;
+                b._enableSent = true;
                 if (b is MonoBehaviour mb) Call(mb, "OnEnable");
             }
         }
@@ -178,42 +178,42 @@ namespace UnityEngine
         // Awake (once) and OnEnable down the newly active part of the hierarchy, object by object.
         internal static void WakeTree(GameObject go)
         {
-            if (go.m_destroyed || !go.m_activeSelf) return;
-            foreach (var c in go.m_components.ToArray())
+            if (go._destroyed || !go._activeSelf) return;
+            foreach (var c in go._components.ToArray())
             {
                 if (!go.activeInHierarchy) return;
                 WakeComponent(c);
             }
-            foreach (var child in go.transform.m_children.ToArray())
-                if (go.activeInHierarchy) WakeTree(child.m_gameObject);
+            foreach (var child in go.transform._children.ToArray())
+                if (go.activeInHierarchy) WakeTree(child._gameObject);
         }
 
         static void SleepTree(GameObject go)
         {
-            foreach (var c in go.m_components.ToArray())
+            foreach (var c in go._components.ToArray())
             {
-                if (c is Behaviour b && b.m_enableSent)
+                if (c is Behaviour b && b._enableSent)
                 {
-                    b.m_enableSent = false;
+                    b._enableSent = false;
                     if (b is MonoBehaviour mb) Call(mb, "OnDisable");
                 }
                 if (c is MonoBehaviour owner) StopAllCoroutines(owner);
             }
-            foreach (var child in go.transform.m_children.ToArray())
-                SleepTree(child.m_gameObject);
+            foreach (var child in go.transform._children.ToArray())
+                SleepTree(child._gameObject);
         }
 
         internal static void EnabledChanged(Behaviour b)
         {
-            if (!b.m_awoken || b.m_destroyed || !b.m_gameObject.activeInHierarchy) return;
-            if (b.m_enabled && !b.m_enableSent)
+            if (!b._awoken || b._destroyed || !b._gameObject.activeInHierarchy) return;
+            if (b._enabled && !b._enableSent)
             {
-                b.m_enableSent = true;
+                b._enableSent = true;
                 if (b is MonoBehaviour mb) Call(mb, "OnEnable");
             }
-            else if (!b.m_enabled && b.m_enableSent)
+            else if (!b._enabled && b._enableSent)
             {
-                b.m_enableSent = false;
+                b._enableSent = false;
                 if (b is MonoBehaviour mb) Call(mb, "OnDisable");
             }
         }
@@ -224,35 +224,35 @@ namespace UnityEngine
         // everything destroyed (== null, false). A GameObject takes its whole hierarchy along.
         internal static void DestroyNow(Object obj)
         {
-            if (obj is null || obj.m_destroyed) return;
+            if (obj is null || obj._destroyed) return;
             switch (obj)
             {
                 case GameObject go:
-                    if (go.m_dying) return;
+                    if (go._dying) return;
                     var tree = new List<GameObject>();
                     Gather(go, tree);
-                    foreach (var g in tree) g.m_dying = true;
+                    foreach (var g in tree) g._dying = true;
                     go.transform.Detach();
                     foreach (var g in tree)
-                        foreach (var c in g.m_components.ToArray()) Farewell(c);
+                        foreach (var c in g._components.ToArray()) Farewell(c);
                     foreach (var g in tree)
                     {
-                        foreach (var c in g.m_components) Bury(c);
-                        g.m_destroyed = true;
+                        foreach (var c in g._components) Bury(c);
+                        g._destroyed = true;
                     }
                     break;
                 case Transform _:
                     Debug.LogError("Can't destroy Transform component; destroy the GameObject instead.");
                     break;
                 case Component comp:
-                    if (comp.m_dying) return;
-                    comp.m_dying = true;
+                    if (comp._dying) return;
+                    comp._dying = true;
                     Farewell(comp);
-                    comp.m_gameObject?.m_components.Remove(comp);
+                    comp._gameObject?._components.Remove(comp);
                     Bury(comp);
                     break;
                 default:
-                    obj.m_destroyed = true;
+                    obj._destroyed = true;
                     break;
             }
         }
@@ -260,15 +260,15 @@ namespace UnityEngine
         static void Gather(GameObject go, List<GameObject> tree)
         {
             tree.Add(go);
-            foreach (var child in go.transform.m_children) Gather(child.m_gameObject, tree);
+            foreach (var child in go.transform._children) Gather(child._gameObject, tree);
         }
 
         static void Farewell(Component c)
         {
-            if (!(c is MonoBehaviour mb) || !mb.m_awoken || mb.m_destroyed) return;
-            if (mb.m_enableSent)
+            if (!(c is MonoBehaviour mb) || !mb._awoken || mb._destroyed) return;
+            if (mb._enableSent)
             {
-                mb.m_enableSent = false;
+                mb._enableSent = false;
                 Call(mb, "OnDisable");
             }
             Call(mb, "OnDestroy");
@@ -276,7 +276,7 @@ namespace UnityEngine
 
         static void Bury(Component c)
         {
-            c.m_destroyed = true;
+            c._destroyed = true;
             if (c is MonoBehaviour mb)
             {
                 StopAllCoroutines(mb);
@@ -294,7 +294,7 @@ namespace UnityEngine
         internal static Coroutine StartCoroutine(MonoBehaviour mb, IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
-            if (mb.m_destroyed || !mb.m_gameObject.activeInHierarchy)
+            if (mb._destroyed || !mb._gameObject.activeInHierarchy)
             {
                 Debug.LogError($"Coroutine couldn't be started because the game object '{mb.name}' is inactive!");
                 return null;
@@ -364,7 +364,7 @@ namespace UnityEngine
 
         internal static void AddInvoke(MonoBehaviour mb, string method, float time, float rate)
         {
-            if (mb.m_destroyed) return;
+            if (mb._destroyed) return;
             invokes.Add(new Invocation { Owner = mb, Method = method, Next = Now + time, Rate = rate });
         }
 

@@ -43,14 +43,14 @@ namespace UnityEngine
             var map = new Dictionary<Object, Object>(new ByReference());
             var pairs = new List<KeyValuePair<Component, Component>>();
             GameObject root = CopyTree(source, map, pairs);
-            root.m_name = source.name + "(Clone)";
+            root._name = source.name + "(Clone)";
             foreach (var pair in pairs) CopyComponent(pair.Key, pair.Value, map);
 
             Transform t = root.transform, st = source.transform;
             if (parent != null)
             {
-                t.m_parent = parent;
-                parent.m_children.Add(t);
+                t._parent = parent;
+                parent._children.Add(t);
             }
             if (position.HasValue)
             {
@@ -83,26 +83,26 @@ namespace UnityEngine
                 hideFlags = source.hideFlags,
                 isStatic = source.isStatic,
             };
-            go.m_activeSelf = source.m_activeSelf;
+            go._activeSelf = source._activeSelf;
             Transform t = go.transform, st = source.transform;
             t.localPosition = st.localPosition;
             t.localRotation = st.localRotation;
             t.localScale = st.localScale;
             map[source] = go;
             map[st] = t;
-            foreach (var c in source.m_components.ToArray())
+            foreach (var c in source._components.ToArray())
             {
-                if (c is Transform || c.m_destroyed) continue;
+                if (c is Transform || c._destroyed) continue;
                 var copy = go.AddRaw(c.GetType());
                 map[c] = copy;
                 pairs.Add(new KeyValuePair<Component, Component>(c, copy));
             }
-            foreach (var child in st.m_children.ToArray())
+            foreach (var child in st._children.ToArray())
             {
-                if (child.m_destroyed) continue;
-                var ct = CopyTree(child.m_gameObject, map, pairs).transform;
-                ct.m_parent = t;
-                t.m_children.Add(ct);
+                if (child._destroyed) continue;
+                var ct = CopyTree(child._gameObject, map, pairs).transform;
+                ct._parent = t;
+                t._children.Add(ct);
             }
             return go;
         }
@@ -111,7 +111,7 @@ namespace UnityEngine
 
         static void CopyComponent(Component source, Component copy, Dictionary<Object, Object> map)
         {
-            if (source is Behaviour b) ((Behaviour)copy).m_enabled = b.m_enabled;
+            if (source is Behaviour b) ((Behaviour)copy)._enabled = b._enabled;
             for (var t = source.GetType(); t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
             {
                 bool engine = IsEngineType(t);

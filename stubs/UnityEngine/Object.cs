@@ -32,41 +32,41 @@ namespace UnityEngine
     public class Object
     {
         static int nextId;
-        internal string m_name = "";
-        internal bool m_destroyed;
-        internal bool m_dying;
-        internal int m_id = ++nextId;
+        internal string _name = "";
+        internal bool _destroyed;
+        internal bool _dying;
+        internal int _id = ++nextId;
 
         public string name { get => GetName(); set => SetName(value); }
-        internal virtual string GetName() => m_name;
-        internal virtual void SetName(string value) => m_name = value ?? "";
+        internal virtual string GetName() => _name;
+        internal virtual void SetName(string value) => _name = value ?? "";
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => m_id;
-        public override string ToString() => m_destroyed ? "null" : $"{name} ({GetType().FullName})";
+        public int GetInstanceID() => _id;
+        public override string ToString() => _destroyed ? "null" : $"{name} ({GetType().FullName})";
 
         // Unity's "fake null": a destroyed object compares equal to null and converts to false.
-        public static implicit operator bool(Object o) => !(o is null) && !o.m_destroyed;
+        public static implicit operator bool(Object o) => !(o is null) && !o._destroyed;
         public static bool operator ==(Object a, Object b)
         {
             if (a is null && b is null) return true;
-            if (b is null) return a.m_destroyed;
-            if (a is null) return b.m_destroyed;
+            if (b is null) return a._destroyed;
+            if (a is null) return b._destroyed;
             return ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other)
         {
-            if (other == null) return m_destroyed;
+            if (other == null) return _destroyed;
             return ReferenceEquals(this, other);
         }
-        public override int GetHashCode() => m_id;
+        public override int GetHashCode() => _id;
 
         // A copy of an asset-like object (Mesh, Material, ...): fields copied, containers duplicated.
         internal virtual Object CloneAsset()
         {
             var copy = (Object)MemberwiseClone();
-            copy.m_id = ++nextId;
-            copy.m_destroyed = false;
+            copy._id = ++nextId;
+            copy._destroyed = false;
             return copy;
         }
 
@@ -103,8 +103,8 @@ namespace UnityEngine
             {
                 if (!includeInactive && !go.activeInHierarchy) continue;
                 if (type.IsInstanceOfType(go)) found.Add(go);
-                foreach (var c in go.m_components)
-                    if (!c.m_destroyed && type.IsInstanceOfType(c)) found.Add(c);
+                foreach (var c in go._components)
+                    if (!c._destroyed && type.IsInstanceOfType(c)) found.Add(c);
             }
             return found.ToArray();
         }
@@ -112,44 +112,44 @@ namespace UnityEngine
 
     public sealed class GameObject : Object
     {
-        internal readonly List<Component> m_components = new List<Component>();
-        internal bool m_activeSelf = true;
-        readonly Transform m_transform;
+        internal readonly List<Component> _components = new List<Component>();
+        internal bool _activeSelf = true;
+        readonly Transform _transform;
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, new Type[0]) { }
         public GameObject(string name, params Type[] components)
         {
-            m_name = name ?? "";
-            m_transform = new Transform();
-            m_transform.m_gameObject = this;
-            m_components.Add(m_transform);
+            _name = name ?? "";
+            _transform = new Transform();
+            _transform._gameObject = this;
+            _components.Add(_transform);
             Engine.Register(this);
             foreach (var t in components) AddComponent(t);
         }
 
-        public Transform transform => m_transform;
+        public Transform transform => _transform;
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool CompareTag(string t) => tag == t;
         public bool isStatic { get; set; }
-        public bool activeSelf => m_activeSelf;
+        public bool activeSelf => _activeSelf;
         public bool activeInHierarchy
         {
             get
             {
-                for (var t = m_transform; t != null; t = t.m_parent)
-                    if (!t.m_gameObject.m_activeSelf) return false;
-                return !m_destroyed;
+                for (var t = _transform; t != null; t = t._parent)
+                    if (!t._gameObject._activeSelf) return false;
+                return !_destroyed;
             }
         }
 
         public void SetActive(bool value)
         {
-            if (m_destroyed || m_activeSelf == value) return;
+            if (_destroyed || _activeSelf == value) return;
             bool was = activeInHierarchy;
-            m_activeSelf = value;
+            _activeSelf = value;
             Engine.ActiveChanged(this, was);
         }
 
@@ -176,8 +176,8 @@ namespace UnityEngine
         internal Component AddRaw(Type componentType)
         {
             var c = (Component)Activator.CreateInstance(componentType, true);
-            c.m_gameObject = this;
-            m_components.Add(c);
+            c._gameObject = this;
+            _components.Add(c);
             Engine.Register(c);
             return c;
         }
@@ -187,8 +187,8 @@ namespace UnityEngine
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type)
         {
-            foreach (var c in m_components)
-                if (!c.m_destroyed && type.IsInstanceOfType(c)) return c;
+            foreach (var c in _components)
+                if (!c._destroyed && type.IsInstanceOfType(c)) return c;
             return null;
         }
         public bool TryGetComponent<T>(out T component)
@@ -203,7 +203,7 @@ namespace UnityEngine
         }
         public T[] GetComponents<T>() => GetComponents(typeof(T)).Cast<T>().ToArray();
         public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
-        public Component[] GetComponents(Type type) => m_components.Where(c => !c.m_destroyed && type.IsInstanceOfType(c)).ToArray();
+        public Component[] GetComponents(Type type) => _components.Where(c => !c._destroyed && type.IsInstanceOfType(c)).ToArray();
 
         // Inactive objects are skipped unless includeInactive; the activity counted is that of the object and its
         // ancestors up to the one asked (so a prefab kept under an inactive holder still answers like an asset).
@@ -215,11 +215,11 @@ namespace UnityEngine
         }
         static void Collect(GameObject go, Type type, bool includeInactive, List<Component> found)
         {
-            if (!includeInactive && !go.m_activeSelf) return;
-            foreach (var c in go.m_components)
-                if (!c.m_destroyed && type.IsInstanceOfType(c)) found.Add(c);
-            foreach (var child in go.m_transform.m_children.ToArray())
-                Collect(child.m_gameObject, type, includeInactive, found);
+            if (!includeInactive && !go._activeSelf) return;
+            foreach (var c in go._components)
+                if (!c._destroyed && type.IsInstanceOfType(c)) found.Add(c);
+            foreach (var child in go._transform._children.ToArray())
+                Collect(child._gameObject, type, includeInactive, found);
         }
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => GetComponentsInChildren(typeof(T), includeInactive).Cast<T>().ToArray();
@@ -233,12 +233,12 @@ namespace UnityEngine
         public Component[] GetComponentsInParent(Type type, bool includeInactive = false)
         {
             var found = new List<Component>();
-            for (var t = m_transform; t != null; t = t.m_parent)
+            for (var t = _transform; t != null; t = t._parent)
             {
-                var go = t.m_gameObject;
-                if (!includeInactive && !go.m_activeSelf) continue;
-                foreach (var c in go.m_components)
-                    if (!c.m_destroyed && type.IsInstanceOfType(c)) found.Add(c);
+                var go = t._gameObject;
+                if (!includeInactive && !go._activeSelf) continue;
+                foreach (var c in go._components)
+                    if (!c._destroyed && type.IsInstanceOfType(c)) found.Add(c);
             }
             return found.ToArray();
         }
@@ -253,72 +253,72 @@ namespace UnityEngine
         public void SendMessage(string methodName) => SendMessage(methodName, null);
         public void SendMessage(string methodName, object value)
         {
-            foreach (var c in m_components.ToArray())
-                if (c is MonoBehaviour mb && !mb.m_destroyed) Engine.CallMessage(mb, methodName, value);
+            foreach (var c in _components.ToArray())
+                if (c is MonoBehaviour mb && !mb._destroyed) Engine.CallMessage(mb, methodName, value);
         }
     }
 
     public class Component : Object
     {
-        internal GameObject m_gameObject;
-        internal bool m_awoken;
+        internal GameObject _gameObject;
+        internal bool _awoken;
 
-        public GameObject gameObject => m_gameObject;
-        public Transform transform => m_gameObject?.transform;
-        internal override string GetName() => m_gameObject != null ? m_gameObject.name : m_name;
-        internal override void SetName(string value) { if (m_gameObject != null) m_gameObject.name = value; else m_name = value; }
-        public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
-        public bool CompareTag(string t) => m_gameObject.CompareTag(t);
+        public GameObject gameObject => _gameObject;
+        public Transform transform => _gameObject?.transform;
+        internal override string GetName() => _gameObject != null ? _gameObject.name : _name;
+        internal override void SetName(string value) { if (_gameObject != null) _gameObject.name = value; else _name = value; }
+        public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
+        public bool CompareTag(string t) => _gameObject.CompareTag(t);
 
-        public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
-        public bool TryGetComponent(Type type, out Component component) => m_gameObject.TryGetComponent(type, out component);
-        public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => m_gameObject.GetComponents(results);
-        public Component[] GetComponents(Type type) => m_gameObject.GetComponents(type);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => m_gameObject.GetComponentsInChildren(type, includeInactive);
-        public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>();
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_gameObject.GetComponentsInChildren(includeInactive, results);
-        public void GetComponentsInChildren<T>(List<T> results) => m_gameObject.GetComponentsInChildren(results);
-        public Component GetComponentInChildren(Type type) => m_gameObject.GetComponentInChildren(type);
-        public Component GetComponentInChildren(Type type, bool includeInactive) => m_gameObject.GetComponentInChildren(type, includeInactive);
-        public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>();
-        public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
-        public Component[] GetComponentsInParent(Type type, bool includeInactive = false) => m_gameObject.GetComponentsInParent(type, includeInactive);
-        public T[] GetComponentsInParent<T>() => m_gameObject.GetComponentsInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive) => m_gameObject.GetComponentsInParent<T>(includeInactive);
-        public void GetComponentsInParent<T>(bool includeInactive, List<T> results) => m_gameObject.GetComponentsInParent(includeInactive, results);
-        public Component GetComponentInParent(Type type) => m_gameObject.GetComponentInParent(type);
-        public Component GetComponentInParent(Type type, bool includeInactive) => m_gameObject.GetComponentInParent(type, includeInactive);
-        public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => m_gameObject.GetComponentInParent<T>(includeInactive);
-        public void SendMessage(string methodName) => m_gameObject.SendMessage(methodName);
-        public void SendMessage(string methodName, object value) => m_gameObject.SendMessage(methodName, value);
+        public T GetComponent<T>() => _gameObject.GetComponent<T>();
+        public Component GetComponent(Type type) => _gameObject.GetComponent(type);
+        public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
+        public bool TryGetComponent(Type type, out Component component) => _gameObject.TryGetComponent(type, out component);
+        public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
+        public void GetComponents<T>(List<T> results) => _gameObject.GetComponents(results);
+        public Component[] GetComponents(Type type) => _gameObject.GetComponents(type);
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => _gameObject.GetComponentsInChildren(type, includeInactive);
+        public T[] GetComponentsInChildren<T>() => _gameObject.GetComponentsInChildren<T>();
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => _gameObject.GetComponentsInChildren<T>(includeInactive);
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => _gameObject.GetComponentsInChildren(includeInactive, results);
+        public void GetComponentsInChildren<T>(List<T> results) => _gameObject.GetComponentsInChildren(results);
+        public Component GetComponentInChildren(Type type) => _gameObject.GetComponentInChildren(type);
+        public Component GetComponentInChildren(Type type, bool includeInactive) => _gameObject.GetComponentInChildren(type, includeInactive);
+        public T GetComponentInChildren<T>() => _gameObject.GetComponentInChildren<T>();
+        public T GetComponentInChildren<T>(bool includeInactive) => _gameObject.GetComponentInChildren<T>(includeInactive);
+        public Component[] GetComponentsInParent(Type type, bool includeInactive = false) => _gameObject.GetComponentsInParent(type, includeInactive);
+        public T[] GetComponentsInParent<T>() => _gameObject.GetComponentsInParent<T>();
+        public T[] GetComponentsInParent<T>(bool includeInactive) => _gameObject.GetComponentsInParent<T>(includeInactive);
+        public void GetComponentsInParent<T>(bool includeInactive, List<T> results) => _gameObject.GetComponentsInParent(includeInactive, results);
+        public Component GetComponentInParent(Type type) => _gameObject.GetComponentInParent(type);
+        public Component GetComponentInParent(Type type, bool includeInactive) => _gameObject.GetComponentInParent(type, includeInactive);
+        public T GetComponentInParent<T>() => _gameObject.GetComponentInParent<T>();
+        public T GetComponentInParent<T>(bool includeInactive) => _gameObject.GetComponentInParent<T>(includeInactive);
+        public void SendMessage(string methodName) => _gameObject.SendMessage(methodName);
+        public void SendMessage(string methodName, object value) => _gameObject.SendMessage(methodName, value);
     }
 
     public class Behaviour : Component
     {
-        internal bool m_enabled = true;
-        internal bool m_enableSent;
+        internal bool _enabled = true;
+        internal bool _enableSent;
 
         public bool enabled
         {
-            get => m_enabled;
+            get => _enabled;
             set
             {
-                if (m_enabled == value) return;
-                m_enabled = value;
+                if (_enabled == value) return;
+                _enabled = value;
                 Engine.EnabledChanged(this);
             }
         }
-        public bool isActiveAndEnabled => !m_destroyed && m_enabled && m_gameObject != null && m_gameObject.activeInHierarchy;
+        public bool isActiveAndEnabled => !_destroyed && _enabled && _gameObject != null && _gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
     {
-        internal bool m_started;
+        internal bool _started;
 
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
         public void StopCoroutine(Coroutine routine) => Engine.StopCoroutine(this, routine);
@@ -342,7 +342,7 @@ namespace UnityEngine
         public static ScriptableObject CreateInstance(Type type)
         {
             var so = (ScriptableObject)Activator.CreateInstance(type, true);
-            so.m_name = "";
+            so._name = "";
             return so;
         }
         internal override Object CloneAsset()

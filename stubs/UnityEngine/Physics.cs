@@ -68,8 +68,8 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        internal bool m_enabled = true;
-        public bool enabled { get => m_enabled; set => m_enabled = value; }
+        internal bool _enabled = true;
+        public bool enabled { get => _enabled; set => _enabled = value; }
         public bool isTrigger { get; set; }
         public PhysicMaterial material { get; set; }
         public PhysicMaterial sharedMaterial { get => material; set => material = value; }
@@ -79,9 +79,9 @@ namespace UnityEngine
         {
             get
             {
-                for (var t = transform; t != null; t = t.m_parent)
+                for (var t = transform; t != null; t = t._parent)
                 {
-                    var body = t.m_gameObject.GetComponent<Rigidbody>();
+                    var body = t._gameObject.GetComponent<Rigidbody>();
                     if (body != null) return body;
                 }
                 return null;
@@ -94,7 +94,7 @@ namespace UnityEngine
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
         public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
 
-        internal bool Live => !m_destroyed && m_enabled && m_gameObject != null && m_gameObject.activeInHierarchy;
+        internal bool Live => !_destroyed && _enabled && _gameObject != null && _gameObject.activeInHierarchy;
     }
 
     public sealed class BoxCollider : Collider

@@ -210,7 +210,7 @@ namespace UnityEngine
 
         Shader(string name, IEnumerable<string> properties)
         {
-            m_name = name;
+            _name = name;
             m_properties = new HashSet<string>(properties);
         }
 
@@ -256,7 +256,7 @@ namespace UnityEngine
         public Material(Shader shader) { m_shader = shader; }
         public Material(Material source)
         {
-            m_name = source.m_name;
+            _name = source._name;
             CopyPropertiesFromMaterial(source);
             m_shader = source.m_shader;
             renderQueue = source.renderQueue;
@@ -427,7 +427,7 @@ namespace UnityEngine
             if (texture == null) return null;
             return new Sprite
             {
-                m_name = texture.name,
+                _name = texture.name,
                 texture = texture,
                 rect = rect,
                 pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
@@ -438,10 +438,10 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        internal bool m_enabled = true;
+        internal bool _enabled = true;
         internal Material[] m_materials = new Material[0];
 
-        public bool enabled { get => m_enabled; set => m_enabled = value; }
+        public bool enabled { get => _enabled; set => _enabled = value; }
         public bool isVisible => false;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;

@@ -8,8 +8,8 @@ namespace UnityEngine
 
     public class Transform : Component, IEnumerable
     {
-        internal Transform m_parent;
-        internal readonly List<Transform> m_children = new List<Transform>();
+        internal Transform _parent;
+        internal readonly List<Transform> _children = new List<Transform>();
         Vector3 m_localPosition = Vector3.zero;
         Quaternion m_localRotation = Quaternion.identity;
         Vector3 m_localScale = Vector3.one;
@@ -23,20 +23,20 @@ namespace UnityEngine
 
         public Vector3 position
         {
-            get => m_parent == null ? m_localPosition : m_parent.localToWorldMatrix.MultiplyPoint3x4(m_localPosition);
-            set => m_localPosition = m_parent == null ? value : m_parent.worldToLocalMatrix.MultiplyPoint3x4(value);
+            get => _parent == null ? m_localPosition : _parent.localToWorldMatrix.MultiplyPoint3x4(m_localPosition);
+            set => m_localPosition = _parent == null ? value : _parent.worldToLocalMatrix.MultiplyPoint3x4(value);
         }
 
         public Quaternion rotation
         {
-            get => m_parent == null ? m_localRotation : m_parent.rotation * m_localRotation;
-            set => localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value;
+            get => _parent == null ? m_localRotation : _parent.rotation * m_localRotation;
+            set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
 
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
 
         // The product of the scales down the chain (exact when no parent is both turned and unevenly scaled).
-        public Vector3 lossyScale => m_parent == null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
+        public Vector3 lossyScale => _parent == null ? m_localScale : Vector3.Scale(_parent.lossyScale, m_localScale);
 
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
@@ -47,7 +47,7 @@ namespace UnityEngine
             get
             {
                 var local = Matrix4x4.TRS(m_localPosition, m_localRotation, m_localScale);
-                return m_parent == null ? local : m_parent.localToWorldMatrix * local;
+                return _parent == null ? local : _parent.localToWorldMatrix * local;
             }
         }
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
@@ -101,16 +101,16 @@ namespace UnityEngine
 
         // --- hierarchy ---
 
-        public Transform parent { get => m_parent; set => SetParent(value, true); }
-        public Transform root { get { var t = this; while (t.m_parent != null) t = t.m_parent; return t; } }
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
-        public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
-        public int GetSiblingIndex() => m_parent == null ? 0 : m_parent.m_children.IndexOf(this);
+        public Transform parent { get => _parent; set => SetParent(value, true); }
+        public Transform root { get { var t = this; while (t._parent != null) t = t._parent; return t; } }
+        public int childCount => _children.Count;
+        public Transform GetChild(int index) => _children[index];
+        public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
+        public int GetSiblingIndex() => _parent == null ? 0 : _parent._children.IndexOf(this);
         public void SetSiblingIndex(int index)
         {
-            if (m_parent == null) return;
-            var list = m_parent.m_children;
+            if (_parent == null) return;
+            var list = _parent._children;
             list.Remove(this);
             list.Insert(Mathf.Clamp(index, 0, list.Count), this);
         }
@@ -118,10 +118,10 @@ namespace UnityEngine
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public bool IsChildOf(Transform parent)
         {
-            for (var t = this; t != null; t = t.m_parent) if (t == parent) return true;
+            for (var t = this; t != null; t = t._parent) if (t == parent) return true;
             return false;
         }
-        public void DetachChildren() { foreach (var c in m_children.ToArray()) c.SetParent(null, true); }
+        public void DetachChildren() { foreach (var c in _children.ToArray()) c.SetParent(null, true); }
 
         // A direct child by name, or a path of names "a/b/c".
         public Transform Find(string n)
@@ -131,8 +131,8 @@ namespace UnityEngine
             {
                 if (part.Length == 0) continue;
                 Transform next = null;
-                foreach (var c in t.m_children)
-                    if (!c.m_destroyed && c.name == part) { next = c; break; }
+                foreach (var c in t._children)
+                    if (!c._destroyed && c.name == part) { next = c; break; }
                 if (next == null) return null;
                 t = next;
             }
@@ -142,14 +142,14 @@ namespace UnityEngine
         public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays)
         {
-            if (parent == m_parent || m_destroyed) return;
+            if (parent == _parent || _destroyed) return;
             if (parent != null && parent.IsChildOf(this)) return;
-            bool was = m_gameObject.activeInHierarchy;
+            bool was = _gameObject.activeInHierarchy;
             Vector3 pos = position, scale = lossyScale;
             Quaternion rot = rotation;
-            m_parent?.m_children.Remove(this);
-            m_parent = parent;
-            parent?.m_children.Add(this);
+            _parent?._children.Remove(this);
+            _parent = parent;
+            parent?._children.Add(this);
             if (worldPositionStays)
             {
                 position = pos;
@@ -157,15 +157,15 @@ namespace UnityEngine
                 var ps = parent == null ? Vector3.one : parent.lossyScale;
                 m_localScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
             }
-            Engine.ActiveChanged(m_gameObject, was);
+            Engine.ActiveChanged(_gameObject, was);
         }
         static float Div(float a, float b) => b == 0f ? 0f : a / b;
 
         // Used by Destroy: leaves the parent without any activation change.
         internal void Detach()
         {
-            m_parent?.m_children.Remove(this);
-            m_parent = null;
+            _parent?._children.Remove(this);
+            _parent = null;
         }
     }
 }

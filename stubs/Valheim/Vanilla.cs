@@ -233,9 +233,6 @@ public static class Vanilla
         material.SetColor("_MetalColor", Color.white);
         material.SetFloat("_ValueNoise", 0.5f);
         material.SetFloat("_ValueNoiseVertex", 1f);
-        material.SetTexture("_MainTex", null);
-        material.SetTexture("_BumpMap", null);
-        material.SetTexture("_MetallicTex", null);
         Materials.Add(material);
         return material;
     }
@@ -244,8 +241,6 @@ public static class Vanilla
     {
         Material material = new Material(Shader.Find("Standard")) { name = name };
         material.SetColor("_Color", color);
-        material.SetTexture("_MainTex", null);
-        material.SetTexture("_BumpMap", null);
         Materials.Add(material);
         return material;
     }
