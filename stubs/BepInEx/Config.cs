@@ -13,7 +13,7 @@ namespace BepInEx.Configuration
         public string Section { get; }
         public string Key { get; }
 
-        public ConfigDefinition(string section, string key)
+        internal ConfigDefinition(string section, string key)
         {
             Section = section;
             Key = key;
@@ -27,9 +27,9 @@ namespace BepInEx.Configuration
 
     public class ConfigDescription
     {
-        public string Description { get; }
-        public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
+        internal string Description { get; }
+        internal AcceptableValueBase AcceptableValues { get; }
+        internal object[] Tags { get; }
 
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
@@ -41,39 +41,38 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        public abstract object Clamp(object value);
-        public abstract string ToDescriptionString();
+        internal abstract object Clamp(object value);
+        internal abstract string ToDescriptionString();
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public T MinValue { get; }
-        public T MaxValue { get; }
+        private readonly T min, max;
 
         public AcceptableValueRange(T minValue, T maxValue)
         {
             if (minValue.CompareTo(maxValue) > 0) throw new ArgumentException("minValue is above maxValue");
-            MinValue = minValue;
-            MaxValue = maxValue;
+            min = minValue;
+            max = maxValue;
         }
 
-        public override object Clamp(object value)
+        internal override object Clamp(object value)
         {
-            if (MinValue.CompareTo(value) > 0) return MinValue;
-            if (MaxValue.CompareTo(value) < 0) return MaxValue;
+            if (min.CompareTo(value) > 0) return min;
+            if (max.CompareTo(value) < 0) return max;
             return value;
         }
 
-        public override string ToDescriptionString() =>
-            "# Acceptable value range: From " + ConfigEntryBase.ToText(MinValue) + " to " + ConfigEntryBase.ToText(MaxValue);
+        internal override string ToDescriptionString() =>
+            "# Acceptable value range: From " + ConfigEntryBase.ToText(min) + " to " + ConfigEntryBase.ToText(max);
     }
 
     public abstract class ConfigEntryBase
     {
-        public ConfigFile ConfigFile { get; }
+        internal ConfigFile ConfigFile { get; }
         public ConfigDefinition Definition { get; }
-        public ConfigDescription Description { get; }
-        public Type SettingType { get; }
+        internal ConfigDescription Description { get; }
+        internal Type SettingType { get; }
         public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
 
@@ -86,7 +85,7 @@ namespace BepInEx.Configuration
             Description = description ?? new ConfigDescription("");
         }
 
-        public string GetSerializedValue() => ToText(BoxedValue);
+        internal string GetSerializedValue() => ToText(BoxedValue);
 
         /// <summary>Sets the value from invariant text (clamped, saved, SettingChanged); bad text is logged and ignored.</summary>
         public void SetSerializedValue(string value)
@@ -167,9 +166,9 @@ namespace BepInEx.Configuration
         private readonly Dictionary<ConfigDefinition, string> orphans = new Dictionary<ConfigDefinition, string>();
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
+        internal bool SaveOnConfigSet { get; set; } = true;
 
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
+        internal ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
             owner = ownerMetadata;

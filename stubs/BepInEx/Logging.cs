@@ -19,13 +19,13 @@ namespace BepInEx.Logging
 
     public class ManualLogSource
     {
-        public string SourceName { get; }
+        private readonly string source;
 
-        public ManualLogSource(string sourceName) => SourceName = sourceName;
+        internal ManualLogSource(string sourceName) => source = sourceName;
 
-        public void LogDebug(object data) => Logger.Write("Debug", SourceName, data);
-        public void LogInfo(object data) => Logger.Write("Info", SourceName, data);
-        public void LogWarning(object data) => Logger.Write("Warning", SourceName, data);
-        public void LogError(object data) => Logger.Write("Error", SourceName, data);
+        public void LogDebug(object data) => Logger.Write("Debug", source, data);
+        public void LogInfo(object data) => Logger.Write("Info", source, data);
+        public void LogWarning(object data) => Logger.Write("Warning", source, data);
+        public void LogError(object data) => Logger.Write("Error", source, data);
     }
 }

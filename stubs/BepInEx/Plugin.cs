@@ -12,9 +12,9 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public string GUID { get; }
-        public string Name { get; }
-        public string Version { get; }
+        internal string GUID { get; }
+        internal string Name { get; }
+        internal string Version { get; }
 
         public BepInPlugin(string GUID, string Name, string Version)
         {
@@ -34,7 +34,7 @@ namespace BepInEx
     /// <summary>What the loader knows of one loaded plugin.</summary>
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
+        internal BepInPlugin Metadata { get; set; }
         /// <summary>The plugin's DLL path.</summary>
         public string Location { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }

@@ -77,13 +77,11 @@ namespace Jotunn.Entities
         public CustomRecipe(RecipeConfig config)
         {
             Config = config;
-            Recipe = new Recipe
-            {
-                name = config.Name,
-                m_amount = config.Amount,
-                m_minStationLevel = config.MinStationLevel,
-                m_enabled = true,
-            };
+            Recipe = ScriptableObject.CreateInstance<Recipe>();
+            Recipe.name = config.Name;
+            Recipe.m_amount = config.Amount;
+            Recipe.m_minStationLevel = config.MinStationLevel;
+            Recipe.m_enabled = true;
         }
 
         /// <summary>Points the recipe at the game's items and station; false when an item is missing.</summary>

@@ -1,4 +1,4 @@
-// Stand-in for Unity's player loop (messages, coroutines, invokes, destruction), plus Time, Debug and Application.
+// Stand-in for Unity's player loop (messages, coroutines, destruction), plus Time and Debug.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -9,7 +9,7 @@ namespace UnityEngine
 {
     /// <summary>
     /// The engine's loop. The host calls <see cref="Frame"/> once per frame; nothing else runs on its own.
-    /// Messages (Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnDisable, OnDestroy) are found by
+    /// Messages (Awake, OnEnable, Start, Update, LateUpdate, OnDisable, OnDestroy) are found by
     /// reflection at any access level, as Unity does. An exception in a message is logged and kept in
     /// <see cref="Errors"/>, and the loop goes on, as in Unity.
     /// </summary>
@@ -20,37 +20,18 @@ namespace UnityEngine
         static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         internal static readonly List<Collider> Colliders = new List<Collider>();
         static readonly List<Coroutine> coroutines = new List<Coroutine>();
-        static readonly List<Invocation> invokes = new List<Invocation>();
-        static readonly List<KeyValuePair<Object, double>> doomed = new List<KeyValuePair<Object, double>>();
         static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
 
-        /// <summary>Exceptions thrown by messages, coroutines and invokes, in order (Unity would log them).</summary>
+        /// <summary>Exceptions thrown by messages and coroutines, in order (Unity would log them).</summary>
         public static readonly List<Exception> Errors = new List<Exception>();
 
-        sealed class Invocation
-        {
-            public MonoBehaviour Owner;
-            public string Method;
-            public double Next;
-            public float Rate;
-            public bool Cancelled;
-        }
-
-        /// <summary>One frame: the clock moves by dt, then FixedUpdate (with fixedDeltaTime = dt), Update and
-        /// LateUpdate run on every live, awake, active-and-enabled MonoBehaviour (Start first, once), then
-        /// invokes and coroutines that are due.</summary>
+        /// <summary>One frame: the clock moves by dt, then Update and LateUpdate run on every live, awake,
+        /// active-and-enabled MonoBehaviour (Start first, once), then the coroutines that are due.</summary>
         public static void Frame(float dt)
         {
             Now += dt;
             Time.deltaTime = dt;
-            Time.fixedDeltaTime = dt;
             Time.frameCount++;
-
-            foreach (var d in doomed.Where(d => d.Value <= Now + 1e-9).ToList())
-            {
-                doomed.Remove(d);
-                DestroyNow(d.Key);
-            }
 
             behaviours.RemoveAll(b => b._destroyed);
             objects.RemoveAll(o => o._destroyed);
@@ -64,22 +45,8 @@ namespace UnityEngine
                 var result = Call(mb, "Start");
                 if (result is IEnumerator routine && mb.isActiveAndEnabled) StartCoroutine(mb, routine);
             }
-            Run(snapshot, "FixedUpdate");
             Run(snapshot, "Update");
             Run(snapshot, "LateUpdate");
-
-            foreach (var inv in invokes.ToArray())
-            {
-                int guard = 0;
-                while (!inv.Cancelled && inv.Next <= Now + 1e-9 && guard++ < 10000)
-                {
-                    if (inv.Owner._destroyed) { inv.Cancelled = true; break; }
-                    if (inv.Rate <= 0f) inv.Cancelled = true;
-                    else inv.Next += inv.Rate;
-                    Call(inv.Owner, inv.Method);
-                }
-            }
-            invokes.RemoveAll(i => i.Cancelled);
 
             foreach (var co in coroutines.ToArray())
             {
@@ -129,20 +96,6 @@ namespace UnityEngine
             try { return m.Invoke(mb, null); }
             catch (TargetInvocationException e) { Report(e.InnerException ?? e); }
             return null;
-        }
-
-        internal static void CallMessage(MonoBehaviour mb, string name, object value)
-        {
-            for (var t = mb.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-                foreach (var m in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    if (m.Name != name) continue;
-                    var ps = m.GetParameters();
-                    if (ps.Length > 1) continue;
-                    try { m.Invoke(mb, ps.Length == 0 ? null : new[] { value }); }
-                    catch (TargetInvocationException e) { Report(e.InnerException ?? e); }
-                    return;
-                }
         }
 
         static void Report(Exception e)
@@ -277,16 +230,7 @@ namespace UnityEngine
         static void Bury(Component c)
         {
             c._destroyed = true;
-            if (c is MonoBehaviour mb)
-            {
-                StopAllCoroutines(mb);
-                CancelInvoke(mb, null);
-            }
-        }
-
-        internal static void DestroyLater(Object obj, float t)
-        {
-            if (!(obj is null)) doomed.Add(new KeyValuePair<Object, double>(obj, Now + t));
+            if (c is MonoBehaviour mb) StopAllCoroutines(mb);
         }
 
         // --- coroutines ---
@@ -345,83 +289,23 @@ namespace UnityEngine
             coroutines.Remove(co);
         }
 
-        internal static void StopCoroutine(MonoBehaviour mb, Coroutine co)
-        {
-            if (co != null && co.m_owner == mb) Finish(co);
-        }
-
-        internal static void StopCoroutine(MonoBehaviour mb, IEnumerator routine)
-        {
-            foreach (var co in coroutines.Where(c => c.m_owner == mb && c.m_root == routine).ToList()) Finish(co);
-        }
-
         internal static void StopAllCoroutines(MonoBehaviour mb)
         {
             foreach (var co in coroutines.Where(c => ReferenceEquals(c.m_owner, mb)).ToList()) Finish(co);
         }
 
-        // --- Invoke / InvokeRepeating ---
-
-        internal static void AddInvoke(MonoBehaviour mb, string method, float time, float rate)
-        {
-            if (mb._destroyed) return;
-            invokes.Add(new Invocation { Owner = mb, Method = method, Next = Now + time, Rate = rate });
-        }
-
-        internal static void CancelInvoke(MonoBehaviour mb, string method)
-        {
-            foreach (var i in invokes)
-                if (ReferenceEquals(i.Owner, mb) && (method == null || i.Method == method)) i.Cancelled = true;
-        }
-
-        internal static bool IsInvoking(MonoBehaviour mb, string method) =>
-            invokes.Any(i => !i.Cancelled && ReferenceEquals(i.Owner, mb) && (method == null || i.Method == method));
     }
 
     public static class Time
     {
         public static float time => (float)Engine.Now;
-        public static double timeAsDouble => Engine.Now;
         public static float deltaTime { get; internal set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => (float)Engine.Now;
-        public static float unscaledTime => (float)Engine.Now;
-        public static float unscaledDeltaTime => deltaTime;
-        public static float realtimeSinceStartup => (float)Engine.Now;
-        public static float timeScale { get; set; } = 1f;
-        public static int frameCount { get; internal set; }
+        internal static int frameCount;
     }
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void Log(object message, Object context) => Console.WriteLine(message);
-        public static void LogFormat(string format, params object[] args) => Console.WriteLine(format, args);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
         public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
-        public static void LogError(object message, Object context) => LogError(message);
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
         public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
-        public static void LogException(Exception exception, Object context) => LogException(exception);
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration) { }
-    }
-
-    public static class Application
-    {
-        public static bool isBatchMode { get; set; }
-        public static bool isEditor => false;
-        public static bool isPlaying => true;
-        public static string version { get; set; } = "0.0.0";
-        public static string productName { get; set; } = "Valheim";
-        public static string dataPath { get; set; } = System.IO.Directory.GetCurrentDirectory();
-        public static string persistentDataPath { get; set; } = System.IO.Directory.GetCurrentDirectory();
-        public static void Quit() { }
     }
 }

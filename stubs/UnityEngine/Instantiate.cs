@@ -10,7 +10,7 @@ using System.Runtime.Serialization;
 namespace UnityEngine
 {
     // How a copy is made:
-    // - every GameObject of the hierarchy gets a copy (name, activeSelf, layer, tag, local transform);
+    // - every GameObject of the hierarchy gets a copy (name, activeSelf, layer, local transform);
     // - every component a new instance of its type (Activator, so field initializers and the constructor run),
     //   then its serialized fields are copied: for the game's and mod's types the public and [SerializeField]
     //   ones (not readonly, not [NonSerialized]); for the engine's own components all their data;
@@ -76,13 +76,7 @@ namespace UnityEngine
 
         static GameObject CopyTree(GameObject source, Dictionary<Object, Object> map, List<KeyValuePair<Component, Component>> pairs)
         {
-            var go = new GameObject(source.name)
-            {
-                layer = source.layer,
-                tag = source.tag,
-                hideFlags = source.hideFlags,
-                isStatic = source.isStatic,
-            };
+            var go = new GameObject(source.name) { layer = source.layer };
             go._activeSelf = source._activeSelf;
             Transform t = go.transform, st = source.transform;
             t.localPosition = st.localPosition;

@@ -6,28 +6,8 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    [Flags]
-    public enum HideFlags
-    {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
-    }
-
+    // A private field Instantiate copies (public fields are copied anyway).
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TextAreaAttribute : Attribute { public TextAreaAttribute() { } public TextAreaAttribute(int minLines, int maxLines) { } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class RequireComponent : Attribute
-    {
-        public Type m_Type0, m_Type1, m_Type2;
-        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; m_Type2 = requiredComponent3; }
-    }
 
     public class Object
     {
@@ -40,8 +20,6 @@ namespace UnityEngine
         public string name { get => GetName(); set => SetName(value); }
         internal virtual string GetName() => _name;
         internal virtual void SetName(string value) => _name = value ?? "";
-        public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => _id;
         public override string ToString() => _destroyed ? "null" : $"{name} ({GetType().FullName})";
 
         // Unity's "fake null": a destroyed object compares equal to null and converts to false.
@@ -83,28 +61,18 @@ namespace UnityEngine
 
         // Destroy acts at once here (detach, OnDestroy, then destroyed), not at the end of the frame.
         public static void Destroy(Object obj) => Engine.DestroyNow(obj);
-        public static void Destroy(Object obj, float t)
-        {
-            if (t <= 0f) Engine.DestroyNow(obj);
-            else Engine.DestroyLater(obj, t);
-        }
         public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Engine.DestroyNow(obj);
-        public static void DontDestroyOnLoad(Object target) { }
 
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType(typeof(T)).Cast<T>().ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType(typeof(T), includeInactive).Cast<T>().ToArray();
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-        public static Object[] FindObjectsOfType(Type type) => FindObjectsOfType(type, false);
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive)
+        // The live objects of the type on active objects.
+        public static T[] FindObjectsOfType<T>() where T : Object
         {
-            var found = new List<Object>();
+            var found = new List<T>();
             foreach (var go in Engine.LiveObjects())
             {
-                if (!includeInactive && !go.activeInHierarchy) continue;
-                if (type.IsInstanceOfType(go)) found.Add(go);
+                if (!go.activeInHierarchy) continue;
+                if (go is T self) found.Add(self);
                 foreach (var c in go._components)
-                    if (!c._destroyed && type.IsInstanceOfType(c)) found.Add(c);
+                    if (!c._destroyed && c is T t) found.Add(t);
             }
             return found.ToArray();
         }
@@ -131,9 +99,6 @@ namespace UnityEngine
         public Transform transform => _transform;
         public GameObject gameObject => this;
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string t) => tag == t;
-        public bool isStatic { get; set; }
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy
         {
@@ -153,20 +118,10 @@ namespace UnityEngine
             Engine.ActiveChanged(this, was);
         }
 
-        public static GameObject Find(string name)
-        {
-            foreach (var go in Engine.LiveObjects())
-                if (go.activeInHierarchy && go.name == name) return go;
-            return null;
-        }
-
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type componentType)
         {
             if (componentType == typeof(Transform)) return null;
-            foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var r in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                    if (r != null && r != typeof(Transform) && GetComponent(r) == null) AddComponent(r);
             var c = AddRaw(componentType);
             if (activeInHierarchy) Engine.WakeComponent(c);
             return c;
@@ -196,13 +151,7 @@ namespace UnityEngine
             component = GetComponent<T>();
             return component != null;
         }
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
-            return component != null;
-        }
         public T[] GetComponents<T>() => GetComponents(typeof(T)).Cast<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
         public Component[] GetComponents(Type type) => _components.Where(c => !c._destroyed && type.IsInstanceOfType(c)).ToArray();
 
         // Inactive objects are skipped unless includeInactive; the activity counted is that of the object and its
@@ -224,7 +173,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => GetComponentsInChildren(typeof(T), includeInactive).Cast<T>().ToArray();
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
         public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
         public Component GetComponentInChildren(Type type, bool includeInactive) => GetComponentsInChildren(type, includeInactive).FirstOrDefault();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
@@ -242,20 +190,12 @@ namespace UnityEngine
             }
             return found.ToArray();
         }
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive) => GetComponentsInParent(typeof(T), includeInactive).Cast<T>().ToArray();
-        public void GetComponentsInParent<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInParent<T>(includeInactive)); }
         public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
         public Component GetComponentInParent(Type type, bool includeInactive) => GetComponentsInParent(type, includeInactive).FirstOrDefault();
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => (T)(object)GetComponentInParent(typeof(T), includeInactive);
 
-        public void SendMessage(string methodName) => SendMessage(methodName, null);
-        public void SendMessage(string methodName, object value)
-        {
-            foreach (var c in _components.ToArray())
-                if (c is MonoBehaviour mb && !mb._destroyed) Engine.CallMessage(mb, methodName, value);
-        }
     }
 
     public class Component : Object
@@ -267,35 +207,26 @@ namespace UnityEngine
         public Transform transform => _gameObject?.transform;
         internal override string GetName() => _gameObject != null ? _gameObject.name : _name;
         internal override void SetName(string value) { if (_gameObject != null) _gameObject.name = value; else _name = value; }
-        public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
-        public bool CompareTag(string t) => _gameObject.CompareTag(t);
 
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => _gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
-        public bool TryGetComponent(Type type, out Component component) => _gameObject.TryGetComponent(type, out component);
         public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => _gameObject.GetComponents(results);
         public Component[] GetComponents(Type type) => _gameObject.GetComponents(type);
         public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => _gameObject.GetComponentsInChildren(type, includeInactive);
         public T[] GetComponentsInChildren<T>() => _gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => _gameObject.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => _gameObject.GetComponentsInChildren(includeInactive, results);
-        public void GetComponentsInChildren<T>(List<T> results) => _gameObject.GetComponentsInChildren(results);
         public Component GetComponentInChildren(Type type) => _gameObject.GetComponentInChildren(type);
         public Component GetComponentInChildren(Type type, bool includeInactive) => _gameObject.GetComponentInChildren(type, includeInactive);
         public T GetComponentInChildren<T>() => _gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => _gameObject.GetComponentInChildren<T>(includeInactive);
         public Component[] GetComponentsInParent(Type type, bool includeInactive = false) => _gameObject.GetComponentsInParent(type, includeInactive);
-        public T[] GetComponentsInParent<T>() => _gameObject.GetComponentsInParent<T>();
         public T[] GetComponentsInParent<T>(bool includeInactive) => _gameObject.GetComponentsInParent<T>(includeInactive);
-        public void GetComponentsInParent<T>(bool includeInactive, List<T> results) => _gameObject.GetComponentsInParent(includeInactive, results);
         public Component GetComponentInParent(Type type) => _gameObject.GetComponentInParent(type);
         public Component GetComponentInParent(Type type, bool includeInactive) => _gameObject.GetComponentInParent(type, includeInactive);
         public T GetComponentInParent<T>() => _gameObject.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => _gameObject.GetComponentInParent<T>(includeInactive);
-        public void SendMessage(string methodName) => _gameObject.SendMessage(methodName);
-        public void SendMessage(string methodName, object value) => _gameObject.SendMessage(methodName, value);
     }
 
     public class Behaviour : Component
@@ -321,18 +252,6 @@ namespace UnityEngine
         internal bool _started;
 
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
-        public void StopCoroutine(Coroutine routine) => Engine.StopCoroutine(this, routine);
-        public void StopCoroutine(IEnumerator routine) => Engine.StopCoroutine(this, routine);
-        public void StopAllCoroutines() => Engine.StopAllCoroutines(this);
-
-        public void Invoke(string methodName, float time) => Engine.AddInvoke(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.AddInvoke(this, methodName, time, repeatRate);
-        public void CancelInvoke() => Engine.CancelInvoke(this, null);
-        public void CancelInvoke(string methodName) => Engine.CancelInvoke(this, methodName);
-        public bool IsInvoking() => Engine.IsInvoking(this, null);
-        public bool IsInvoking(string methodName) => Engine.IsInvoking(this, methodName);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     // Game data assets (Recipe, StatusEffect, ...): made with CreateInstance, copied by Instantiate field by field.
@@ -348,7 +267,6 @@ namespace UnityEngine
         internal override Object CloneAsset()
         {
             var copy = CreateInstance(GetType());
-            copy.hideFlags = hideFlags;
             Cloner.CopySerialized(this, copy);
             return copy;
         }
@@ -360,31 +278,6 @@ namespace UnityEngine
     {
         internal readonly float m_Seconds;
         public WaitForSeconds(float seconds) { m_Seconds = seconds; }
-    }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
     }
 
     public sealed class Coroutine : YieldInstruction

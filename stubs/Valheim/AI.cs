@@ -114,7 +114,7 @@ public class MonsterAI : BaseAI
 {
     public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
     public float m_consumeRange = 2f;
-    public float m_consumeSearchRange = 5f;
+    public float m_consumeSearchRange = 10f;
     public float m_consumeSearchInterval = 10f;
     public float m_attackRange = 1.5f;
 

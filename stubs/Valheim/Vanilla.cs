@@ -247,7 +247,7 @@ public static class Vanilla
 
     static Sprite Icon(string name)
     {
-        if (!s_iconTexture) s_iconTexture = new Texture2D(2, 2) { name = "icons" };
+        if (!s_iconTexture) s_iconTexture = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = "icons" };
         Sprite sprite = Sprite.Create(s_iconTexture, new Rect(0f, 0f, 2f, 2f), new Vector2(0.5f, 0.5f), 100f);
         sprite.name = name;
         return sprite;
