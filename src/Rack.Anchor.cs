@@ -6,7 +6,7 @@ namespace EvlaLio
     {
         // The fit moved so that the item hangs on the hook by its anchor point: the higher of its two
         // anchors after turning, else the middle of its top band of mesh points; unchanged without either.
-        private static Hanging.Fit Anchor(string prefab, GameObject model, Hanging.Fit fit, Vector3 hook)
+        internal static Hanging.Fit Anchor(string prefab, GameObject model, Hanging.Fit fit, Vector3 hook)
         {
             Vector3 anchor;
             if (Anchors.TryGetValue(prefab, out Vector3[] points))
