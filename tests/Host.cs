@@ -53,7 +53,6 @@ internal static class Host
 
     internal static IEnumerable<ConfigEntryBase> Entries()
     {
-        var text = File.ReadAllText(Plugin.Config.ConfigFilePath);
         foreach (var key in new[] { "Trough", "Trough capacity", "Trough reach", "Trough food in the bowl", "Roost",
                      "Roost capacity", "Roost reach", "Roost flock size", "Cask", "Cask batches", "Cask mixes mead bases",
                      "Lick", "Lick fed time", "Lick reach", "Post", "Post animals", "Post rope length", "Rack",
