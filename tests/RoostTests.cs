@@ -151,7 +151,8 @@ public class RoostTests
         Host.Run(3.5f);
         var starts = Warming(roost).Split(';').Select(float.Parse).ToArray();
         Assert.Equal(3, starts.Length); // flock 6, but only three eggs
-        Assert.Equal(new[] { 300f, 300f }, new[] { starts[1] - starts[0], starts[2] - starts[1] });
+        Assert.Equal(300, starts[1] - starts[0], 0.01);
+        Assert.Equal(300, starts[2] - starts[1], 0.01);
         Assert.Contains("Warming 3 eggs: next chick in 30 min", roost.GetHoverText());
 
         for (int i = 0; i < 4; i++) Host.Spawn("Hen", At + new Vector3(-3f, 0f, i));
