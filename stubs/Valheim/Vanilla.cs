@@ -366,7 +366,9 @@ public static class Vanilla
         var vertices = new List<Vector3>();
         var triangles = new List<int>();
         Tube(vertices, triangles, new Vector3(0f, 0.5f, -0.45f) * scale, new Vector3(0f, 0.55f, 0.4f) * scale, 0.3f * scale, true);
-        Tube(vertices, triangles, at.InverseTransformPoint(neck.position), at.InverseTransformPoint(head.position), 0.12f * scale, false);
+        // the neck runs on from inside the torso to the head, as a skin does: no gap or open rim at the neck bone
+        Vector3 nape = neck.position - (head.position - neck.position) * 0.5f;
+        Tube(vertices, triangles, at.InverseTransformPoint(nape), at.InverseTransformPoint(head.position), 0.12f * scale, false);
         Vector3 snout = head.position + new Vector3(0f, -0.05f, 0.3f) * scale;
         Tube(vertices, triangles, at.InverseTransformPoint(head.position), at.InverseTransformPoint(snout), 0.14f * scale, true);
         Transform[] bones = { hips, spine, neck, head };
