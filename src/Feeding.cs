@@ -64,6 +64,20 @@ internal static class Feeding
   /// <summary>One line of feed reasoning for an animal.</summary>
   internal static void Note(MonsterAI animal, string text)
   {
+    if (!Diagnostics || !animal)
+    {
+      return;
+    }
+
+    // At most one line per animal every five seconds.
+    int id = animal.GetInstanceID();
+    if (lastNote.TryGetValue(id, out float last) && Time.time - last < 5f)
+    {
+      return;
+    }
+
+    lastNote[id] = Time.time;
+    Plugin.Log.LogInfo("Feeding, " + animal.name.Replace("(Clone)", "") + ": " + text);
   }
 
   internal const bool Diagnostics = false;

@@ -62,8 +62,25 @@ namespace EvlaLio
 
 		static readonly HashSet<string> saved = new HashSet<string>();
 
+		// Once per kind of animal while capturing: its head and neck poses and its baked surface,
+		// written as text beside the assets.
 		internal static void Save(Character animal, Transform head, Transform neck)
 		{
+			if (!Capture || !animal || !neck || !saved.Add(Utils.GetPrefabName(animal.gameObject)))
+				return;
+			var sb = new StringBuilder();
+			sb.Append("head ").Append(head ? M(head.localToWorldMatrix) : "none").Append('\n');
+			sb.Append("neck ").Append(M(neck.localToWorldMatrix)).Append('\n');
+			foreach (var skin in animal.GetComponentsInChildren<SkinnedMeshRenderer>())
+			{
+				var points = Surface(skin, new Mesh(), out string how, out float score);
+				if (points == null)
+					continue;
+				sb.Append("surface ").Append(skin.name).Append(" (").Append(how).Append(", ").Append(F(score)).Append(")\n");
+				foreach (var point in points)
+					sb.Append(V(point)).Append('\n');
+			}
+			System.IO.File.WriteAllText(System.IO.Path.Combine(Assets.Dir, "neck_" + Utils.GetPrefabName(animal.gameObject) + ".txt"), sb.ToString());
 		}
 	}
 }

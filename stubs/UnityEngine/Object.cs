@@ -38,6 +38,7 @@ namespace UnityEngine
             return ReferenceEquals(this, other);
         }
         public override int GetHashCode() => _id;
+        public int GetInstanceID() => _id;
 
         // A copy of an asset-like object (Mesh, Material, ...): fields copied, containers duplicated.
         internal virtual Object CloneAsset()
