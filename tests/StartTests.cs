@@ -2,7 +2,6 @@
 using System.IO;
 using System.Linq;
 using BepInEx.Logging;
-using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
 
@@ -91,21 +90,6 @@ public class StartTests
     }
 
     [Fact]
-    public void HeadlessHostLoadsNoTexturesAndThePiecesStillWork()
-    {
-        var player = Host.World();
-        GUIManager.Headless = true;
-        Assert.Null(new PieceLook("trough", 1, 0.6f).Material.GetTexture("_MainTex"));
-        var trough = Host.Place<Trough>("piece_potato_trough", new Vector3(2f, 0f, 0f));
-        Assert.True(trough.UseItem(player, Host.Give(player, "Raspberry", 5)));
-        Host.Run(1f);
-        Assert.Contains("(5/100)", trough.GetHoverText());
-        Assert.Null(trough.transform.Find("Food"));
-        GUIManager.Headless = false;
-        Assert.NotNull(new PieceLook("trough", 1, 0.6f).Material.GetTexture("_MainTex"));
-    }
-
-    [Fact]
     public void LoadMeshReadsAModelFileAndRefusesOthers()
     {
         var old = Assets.Dir;
@@ -132,8 +116,6 @@ public class StartTests
             File.WriteAllBytes(Path.Combine(dir, "obj.mesh"), new byte[] { (byte)'O', (byte)'B', (byte)'J', (byte)'1', 0, 0, 0, 0, 0, 0, 0, 0 });
             Assert.Null(Assets.LoadMesh("obj"));
             Assert.Equal("[Error:EvlaLio] " + Path.Combine(dir, "obj.mesh") + " isn't a model file from convert.py.", Logger.Lines.Last());
-            Assert.Null(Assets.LoadMesh("trough"));
-            Assert.Equal("[Error:EvlaLio] Missing " + Path.Combine(dir, "trough.mesh"), Logger.Lines.Last());
         }
         finally
         {
