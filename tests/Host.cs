@@ -71,12 +71,16 @@ internal static class Host
     internal static ConfigEntry<T> Setting<T>(string key) =>
         Plugin.Config.TryGetEntry("1 - Pieces", key, out ConfigEntry<T> entry) ? entry : throw new ArgumentException(key);
 
-    /// <summary>A fresh world with every setting at its default and the local player at the origin.</summary>
+    /// <summary>
+    /// A fresh world with every setting at its default and the local player at the origin; the engine's random
+    /// numbers start over, so a test runs alike whatever ran before it.
+    /// </summary>
     internal static Player World()
     {
         GUIManager.Headless = false;
         foreach (var entry in Entries()) entry.BoxedValue = entry.DefaultValue;
         Engine.Errors.Clear();
+        UnityEngine.Random.InitState(12345);
         Vanilla.EnterWorld();
         return Player.m_localPlayer;
     }

@@ -80,6 +80,7 @@ public class TroughTests
         Assert.NotNull(bait);
         Assert.True(Vector3.Distance(bait.transform.position, trough.transform.position) < 1f);
         Assert.False(bait.m_autoPickup);
+        Assert.False(bait.transform.Find("fx_ItemSparkles").gameObject.activeSelf);
         Assert.True(Feeding.IsBait(bait));
         Assert.Equal(29, trough.Read().Total);
 
@@ -197,6 +198,7 @@ public class TroughTests
         var bait = Host.Dropped("Raspberry").First(Feeding.IsBait);
         var again = ZNetScene.instance.Reload(bait.gameObject).GetComponent<ItemDrop>();
         Assert.False(again.m_autoPickup);
+        Assert.False(again.transform.Find("fx_ItemSparkles").gameObject.activeSelf);
         Assert.True(Feeding.IsBait(again));
         Assert.Null(trough.Dispense("Raspberry"));
 

@@ -457,10 +457,12 @@ namespace UnityEngine
         public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
     }
 
-    // Seeded once, so a run is repeatable.
+    // Seeded, so a run is repeatable; the host may seed it again.
     public static class Random
     {
-        static readonly System.Random rng = new System.Random(12345);
+        static System.Random rng = new System.Random(12345);
+
+        public static void InitState(int seed) => rng = new System.Random(seed);
 
         // The float Range includes both ends, the int Range leaves out the max, as Unity's.
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)rng.NextDouble() * (maxInclusive - minInclusive);

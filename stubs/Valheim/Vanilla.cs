@@ -255,7 +255,7 @@ public static class Vanilla
 
     /// <summary>
     /// An item prefab: ItemDrop (a "$item_…" name, its stack size, m_dropPrefab itself), ZNetView, Rigidbody and a
-    /// box collider on the "item" layer, and a child model (named attach or model) drawn with its own material.
+    /// box collider on the "item" layer, a child model (named attach or model) drawn with its own material, and its sparkles.
     /// </summary>
     static ItemDrop Item(string name, string english, int stack, Vector3 size, string model = "attach", Material material = null)
     {
@@ -274,6 +274,7 @@ public static class Vanilla
         GameObject look = New(model, "item", go.transform);
         look.AddComponent<MeshFilter>().sharedMesh = Box(name, size, Vector3.zero);
         look.AddComponent<MeshRenderer>().sharedMaterial = material ? material : ItemMaterial(name + "_mat", new Color(0.6f, 0.5f, 0.4f));
+        New("fx_ItemSparkles", "item", go.transform).AddComponent<ParticleSystem>();
         Items.Add(go);
         Prefabs.Add(go);
         return drop;
