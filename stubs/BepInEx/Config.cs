@@ -8,7 +8,7 @@ using System.Text;
 
 namespace BepInEx.Configuration
 {
-    public class ConfigDefinition : IEquatable<ConfigDefinition>
+    public class ConfigDefinition
     {
         public string Section { get; }
         public string Key { get; }
@@ -19,8 +19,7 @@ namespace BepInEx.Configuration
             Key = key;
         }
 
-        public bool Equals(ConfigDefinition other) => other != null && Section == other.Section && Key == other.Key;
-        public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
+        public override bool Equals(object obj) => obj is ConfigDefinition other && Section == other.Section && Key == other.Key;
         public override int GetHashCode() => (Section + "\n" + Key).GetHashCode();
         public override string ToString() => Section + "." + Key;
     }
@@ -29,13 +28,11 @@ namespace BepInEx.Configuration
     {
         internal string Description { get; }
         internal AcceptableValueBase AcceptableValues { get; }
-        internal object[] Tags { get; }
 
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
     }
 
@@ -140,7 +137,7 @@ namespace BepInEx.Configuration
                 if (Equals(this.value, clamped)) return;
                 this.value = clamped;
                 SettingChanged?.Invoke(this, EventArgs.Empty);
-                if (ConfigFile.SaveOnConfigSet) ConfigFile.Save();
+                ConfigFile.Save();
             }
         }
 
@@ -166,14 +163,12 @@ namespace BepInEx.Configuration
         private readonly Dictionary<ConfigDefinition, string> orphans = new Dictionary<ConfigDefinition, string>();
 
         public string ConfigFilePath { get; }
-        internal bool SaveOnConfigSet { get; set; } = true;
 
-        internal ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
+        internal ConfigFile(string configPath, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
             owner = ownerMetadata;
             if (File.Exists(ConfigFilePath)) Reload();
-            else if (saveOnInit) Save();
         }
 
         private void Reload()
@@ -198,7 +193,7 @@ namespace BepInEx.Configuration
             Bind(section, key, defaultValue, new ConfigDescription(description));
 
         /// <summary>The entry for section/key: its value is the file's (clamped) when the file has it, else the default.</summary>
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
             var definition = new ConfigDefinition(section, key);
             if (entries.TryGetValue(definition, out var bound))
@@ -216,7 +211,7 @@ namespace BepInEx.Configuration
             }
             entries[definition] = entry;
             order.Add(entry);
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
 

@@ -25,7 +25,7 @@ namespace BepInEx
     }
 
     /// <summary>Names a plugin this one needs. The loader doesn't check it: the host loads plugins in order.</summary>
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    [AttributeUsage(AttributeTargets.Class)]
     public class BepInDependency : Attribute
     {
         public BepInDependency(string DependencyGUID) { }
@@ -55,7 +55,7 @@ namespace BepInEx
             Info = loading.info;
             Info.Instance = this;
             Logger = new ManualLogSource(Info.Metadata.Name);
-            Config = new ConfigFile(Path.Combine(loading.configDir, Info.Metadata.GUID + ".cfg"), false, Info.Metadata);
+            Config = new ConfigFile(Path.Combine(loading.configDir, Info.Metadata.GUID + ".cfg"), Info.Metadata);
         }
     }
 }

@@ -20,7 +20,7 @@ namespace Jotunn.Configs
 
         public RequirementConfig() { }
 
-        public RequirementConfig(string item, int amount, bool recover = false)
+        public RequirementConfig(string item, int amount, bool recover)
         {
             Item = item;
             Amount = amount;

@@ -116,20 +116,12 @@ namespace Jotunn.Managers
                 if (!list.Contains(asset)) list.Add(asset);
             }
 
-            /// <summary>The live asset of that name and type (a component on the prefab of that name), or null.</summary>
+            /// <summary>The live asset of that name and type, or null.</summary>
             public static T GetPrefab<T>(string name) where T : UnityEngine.Object
             {
                 if (name == null || !byName.TryGetValue(name, out var list)) return null;
                 foreach (var asset in list)
-                {
-                    if (!asset) continue;
-                    if (asset is T found) return found;
-                    if (asset is GameObject prefab && typeof(Component).IsAssignableFrom(typeof(T)))
-                    {
-                        var component = prefab.GetComponents<Component>().OfType<T>().FirstOrDefault();
-                        if (component) return component;
-                    }
-                }
+                    if (asset && asset is T found) return found;
                 return null;
             }
 

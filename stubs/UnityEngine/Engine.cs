@@ -243,7 +243,7 @@ namespace UnityEngine
                 Debug.LogError($"Coroutine couldn't be started because the game object '{mb.name}' is inactive!");
                 return null;
             }
-            var co = new Coroutine { m_owner = mb, m_root = routine, m_frame = Time.frameCount };
+            var co = new Coroutine { m_owner = mb, m_frame = Time.frameCount };
             co.m_stack.Push(routine);
             coroutines.Add(co);
             Step(co);

@@ -35,7 +35,7 @@ namespace UnityEngine
     public class Collider : Component
     {
         internal bool _enabled = true;
-        public bool enabled { get => _enabled; set => _enabled = value; }
+        public bool enabled => _enabled;
         public bool isTrigger { get; set; }
 
         // The Rigidbody on this object or the nearest parent that has one.
@@ -68,7 +68,7 @@ namespace UnityEngine
 
     public sealed class SphereCollider : Collider
     {
-        public Vector3 center { get; set; }
+        public Vector3 center { get; }
         public float radius { get; set; } = 0.5f;
         internal override Bounds LocalShape => new Bounds(center, Vector3.one * (radius * 2f));
     }
@@ -82,11 +82,7 @@ namespace UnityEngine
         internal override Bounds LocalShape => new Bounds(center, new Vector3(radius * 2f, Mathf.Max(height, radius * 2f), radius * 2f));
     }
 
-    public sealed class MeshCollider : Collider
-    {
-        public Mesh sharedMesh { get; set; }
-        internal override Bounds LocalShape => sharedMesh != null ? sharedMesh.bounds : base.LocalShape;
-    }
+    public sealed class MeshCollider : Collider { }
 
     // Bodies and joints are held, not simulated.
     public sealed class Rigidbody : Component { }

@@ -7,15 +7,15 @@ using UnityEngine.Rendering;
 namespace UnityEngine.Rendering
 {
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
 }
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 = 4 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
+    public enum FilterMode { Point = 0, Bilinear = 1 }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0 }
 
     public sealed class Mesh : Object
     {
@@ -29,7 +29,7 @@ namespace UnityEngine
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
         // Meshes here are all made in code and kept in memory, so all readable.
         public bool isReadable => true;
-        public Bounds bounds { get => m_bounds; set => m_bounds = value; }
+        public Bounds bounds => m_bounds;
 
         // The arrays are copied in and out, as Unity's are.
         public Vector3[] vertices
@@ -177,9 +177,7 @@ namespace UnityEngine
 
         public bool HasProperty(string name) => m_shader != null && m_shader.m_properties.Contains(name);
         public void SetFloat(string name, float value) => m_floats[name] = value;
-        public float GetFloat(string name) => m_floats.TryGetValue(name, out var v) ? v : 0f;
         public void SetColor(string name, Color value) => m_colors[name] = value;
-        public Color GetColor(string name) => m_colors.TryGetValue(name, out var v) ? v : new Color(0f, 0f, 0f, 0f);
         public void SetTexture(string name, Texture value) => m_textures[name] = value;
         public Texture GetTexture(string name) => m_textures.TryGetValue(name, out var v) ? v : null;
         public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
@@ -227,7 +225,6 @@ namespace UnityEngine
         {
             if (x >= 0 && y >= 0 && x < m_width && y < m_height) m_pixels[y * m_width + x] = color;
         }
-        public Color GetPixel(int x, int y) => m_pixels[Mathf.Clamp(y, 0, m_height - 1) * m_width + Mathf.Clamp(x, 0, m_width - 1)];
         public void Apply() { }
 
         // Takes the size from a PNG (IHDR) or JPEG (SOF) header; the pixels are not decoded.
@@ -284,10 +281,9 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         Sprite() { }
-        public Texture2D texture { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            texture == null ? null : new Sprite { _name = texture.name, texture = texture };
+            texture == null ? null : new Sprite { _name = texture.name };
     }
 
     public class Renderer : Component
@@ -347,7 +343,6 @@ namespace UnityEngine
     {
         LOD[] m_lods = new LOD[0];
         public LOD[] GetLODs() => m_lods.Select(l => new LOD(l.screenRelativeTransitionHeight, (Renderer[])l.renderers?.Clone())).ToArray();
-        public void SetLODs(LOD[] lods) => m_lods = (LOD[])lods.Clone();
     }
 
     public sealed class ParticleSystemRenderer : Renderer { }
@@ -359,7 +354,6 @@ namespace UnityEngine
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
-        public bool isPlaying => !m_stopped && m_playOnAwake && m_emitting && gameObject.activeInHierarchy;
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {

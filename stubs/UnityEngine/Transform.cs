@@ -17,7 +17,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
         public Quaternion localRotation { get => m_localRotation; set => m_localRotation = Quaternion.Normalize(value); }
         public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
-        public Vector3 localEulerAngles { get => m_localRotation.eulerAngles; set => m_localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -30,8 +29,6 @@ namespace UnityEngine
             get => _parent == null ? m_localRotation : _parent.rotation * m_localRotation;
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
-
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
 
         // The product of the scales down the chain (exact when no parent is both turned and unevenly scaled).
         public Vector3 lossyScale => _parent == null ? m_localScale : Vector3.Scale(_parent.lossyScale, m_localScale);
@@ -57,7 +54,7 @@ namespace UnityEngine
 
         // --- hierarchy ---
 
-        public Transform parent { get => _parent; set => SetParent(value, true); }
+        public Transform parent => _parent;
         public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
         public bool IsChildOf(Transform parent)
         {
@@ -81,7 +78,6 @@ namespace UnityEngine
             return t;
         }
 
-        public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             if (parent == _parent || _destroyed) return;

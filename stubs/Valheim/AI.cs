@@ -30,14 +30,12 @@ public class BaseAI : MonoBehaviour
 
     protected ZDO Zdo() => m_nview ? m_nview.GetZDO() : null;
 
-    public void SetPatrolPoint() => SetPatrolPoint(transform.position);
-
-    void SetPatrolPoint(Vector3 point)
+    public void SetPatrolPoint()
     {
         ZDO zdo = Zdo();
         if (zdo == null) return;
         zdo.Set(ZDOVars.s_patrol, true);
-        zdo.Set(ZDOVars.s_patrolPoint, point);
+        zdo.Set(ZDOVars.s_patrolPoint, transform.position);
     }
 
     public void ResetPatrolPoint() => Zdo()?.Set(ZDOVars.s_patrol, false);

@@ -7,12 +7,10 @@ using UnityEngine;
 /// A creature that can be tamed. Hungry when its last feeding (s_tameLastFeeding, in ticks) is over m_fedDuration
 /// seconds ago; a wild one that is fed tames over m_tamingTime seconds. Commanding a tame one toggles following.
 /// </summary>
-public class Tameable : MonoBehaviour, Interactable, Hoverable
+public class Tameable : MonoBehaviour, Hoverable
 {
     public float m_fedDuration = 600f;
     public float m_tamingTime = 1800f;
-    public EffectList m_tamedEffect = new EffectList();
-    public EffectList m_sootheEffect = new EffectList();
 
     private ZNetView m_nview;
     private Character m_character;
@@ -34,9 +32,7 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
         ZDO zdo = m_nview.GetZDO();
         float left = zdo.GetFloat(ZDOVars.s_tameTimeLeft, m_tamingTime) - Time.deltaTime;
         zdo.Set(ZDOVars.s_tameTimeLeft, Mathf.Max(0f, left));
-        if (left > 0f) return;
-        m_character.SetTamed(true);
-        m_tamedEffect.Create(transform.position, transform.rotation);
+        if (left <= 0f) m_character.SetTamed(true);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -53,7 +49,6 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
     {
         ZDO zdo = m_nview ? m_nview.GetZDO() : null;
         if (zdo == null || !ZNet.instance) return;
-        if (IsHungry()) m_sootheEffect.Create(transform.position, transform.rotation);
         zdo.Set(ZDOVars.s_tameLastFeeding, ZNet.instance.GetTime().Ticks);
     }
 
@@ -78,15 +73,6 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
         }
         return Localization.instance.Localize(text);
     }
-
-    public bool Interact(Humanoid user, bool hold, bool alt)
-    {
-        if (hold || !m_character || !m_character.IsTamed()) return false;
-        Command(user);
-        return true;
-    }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     public void Command(Humanoid user, bool message = true)
     {
@@ -132,8 +118,6 @@ public class Procreation : MonoBehaviour
     public int m_requiredLovePoints = 4;
     public float m_pregnancyDuration = 60f;
     public GameObject m_offspring;
-    public EffectList m_loveEffects = new EffectList();
-    public EffectList m_birthEffects = new EffectList();
 
     private ZNetView m_nview;
     private Character m_character;
@@ -177,7 +161,6 @@ public class Procreation : MonoBehaviour
         }
         if (!partner || around >= m_maxCreatures) return;
         int love = zdo.GetInt(ZDOVars.s_lovePoints, 0) + 1;
-        m_loveEffects.Create(transform.position, transform.rotation);
         if (love >= m_requiredLovePoints)
         {
             love = 0;
@@ -191,7 +174,6 @@ public class Procreation : MonoBehaviour
     {
         Vector3 at = transform.position - transform.forward * (m_character.GetRadius() + 0.3f) + Vector3.up * 0.1f;
         GameObject born = Instantiate(m_offspring, at, transform.rotation);
-        m_birthEffects.Create(at, transform.rotation);
         Character child = born.GetComponent<Character>();
         if (child)
         {

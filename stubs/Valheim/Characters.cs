@@ -46,8 +46,6 @@ public class Character : MonoBehaviour
 
     public float GetHealth() => Zdo()?.GetFloat(ZDOVars.s_health, m_health) ?? m_health;
 
-    public void SetHealth(float health) => Zdo()?.Set(ZDOVars.s_health, health);
-
     public bool IsDead() => GetHealth() <= 0f;
 
     public virtual string GetHoverName() => Localization.instance.Localize(m_name);
@@ -82,7 +80,7 @@ public class Humanoid : Character
 
     protected Inventory m_inventory;
 
-    public Inventory GetInventory() => m_inventory ??= new Inventory("Inventory", m_inventoryWidth, m_inventoryHeight);
+    public Inventory GetInventory() => m_inventory ??= new Inventory(m_inventoryWidth, m_inventoryHeight);
 }
 
 /// <summary>A player. The messages it is shown are kept, newest last, so a run can read them.</summary>
@@ -96,7 +94,6 @@ public class Player : Humanoid
     public long m_playerID;
     /// <summary>The messages shown to this player, localized, with " xN" when an amount was given.</summary>
     public List<string> m_messages = new List<string>();
-    public List<MessageHud.MessageType> m_messageTypes = new List<MessageHud.MessageType>();
 
     public string GetPlayerName() => m_playerName;
 
@@ -105,12 +102,7 @@ public class Player : Humanoid
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool unused = false)
     {
         m_messages.Add(Localization.instance.Localize(msg) + (amount != 0 ? " x" + amount : ""));
-        m_messageTypes.Add(type);
-        if (m_messages.Count > KeptMessages)
-        {
-            m_messages.RemoveAt(0);
-            m_messageTypes.RemoveAt(0);
-        }
+        if (m_messages.Count > KeptMessages) m_messages.RemoveAt(0);
     }
 
     protected override void OnDestroy()

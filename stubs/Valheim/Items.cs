@@ -131,7 +131,6 @@ public class ItemDrop : MonoBehaviour
             public string m_name = "";
             public string m_description = "";
             public int m_maxStackSize = 1;
-            public int m_maxQuality = 1;
             public float m_weight = 1f;
             public float m_food;
             public float m_foodStamina;
@@ -149,12 +148,10 @@ public class ItemDrop : MonoBehaviour
 /// <summary>A grid of slots, each holding one stack; items stack by name and quality up to their max stack size.</summary>
 public class Inventory
 {
-    readonly string m_name;
     readonly ItemDrop.ItemData[] m_slots;
 
-    public Inventory(string name, int width, int height)
+    public Inventory(int width, int height)
     {
-        m_name = name;
         m_slots = new ItemDrop.ItemData[Math.Max(1, width) * Math.Max(1, height)];
     }
 
@@ -265,10 +262,10 @@ public class Inventory
         return count;
     }
 
-    public ItemDrop.ItemData GetItem(string name, int quality = -1)
+    public ItemDrop.ItemData GetItem(string name)
     {
         foreach (ItemDrop.ItemData item in m_slots)
-            if (Matches(item, name, quality)) return item;
+            if (Matches(item, name, -1)) return item;
         return null;
     }
 }

@@ -6,9 +6,9 @@ using UnityEngine;
 /// <summary>A buildable piece: what the build menu shows and what it costs.</summary>
 public class Piece : MonoBehaviour
 {
-    public enum PieceCategory { Misc, Crafting, Building, Furniture }
+    public enum PieceCategory { Crafting, Furniture }
 
-    public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
+    public enum ComfortGroup { None }
 
     public string m_name = "";
     public string m_description = "";
@@ -56,7 +56,7 @@ public class CraftingStation : MonoBehaviour
 /// <summary>A piece's wear; breaking it raises m_onDestroyed, then it goes with its ZDO.</summary>
 public class WearNTear : MonoBehaviour
 {
-    public enum MaterialType { Wood, Stone, Iron, HardWood }
+    public enum MaterialType { Wood, Stone }
 
     public MaterialType m_materialType;
     public Action m_onDestroyed;
@@ -93,20 +93,10 @@ public class Fermenter : MonoBehaviour
     }
 }
 
-/// <summary>Cooks raw food; here it holds what it cooks and its effects.</summary>
+/// <summary>Cooks raw food; here it holds the effect of adding to it.</summary>
 public class CookingStation : MonoBehaviour
 {
-    public string m_name = "";
-    public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public EffectList m_addEffect = new EffectList();
-
-    [Serializable]
-    public class ItemConversion
-    {
-        public ItemDrop m_from;
-        public ItemDrop m_to;
-        public float m_cookTime = 25f;
-    }
 }
 
 /// <summary>Effects (sounds, particles) played at a spot. Nothing is drawn or heard here, so none are made.</summary>

@@ -7,7 +7,7 @@ using UnityEngine;
 public class EffectArea : MonoBehaviour
 {
     [Flags]
-    public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4 }
+    public enum Type { None = 0, Heat = 1 }
 
     public Type m_type = Type.None;
 
@@ -129,13 +129,12 @@ public static class Cover
     }
 }
 
-/// <summary>A ward: inside its radius only its creator and the players it permits have access.</summary>
+/// <summary>A ward: inside its radius only its creator has access.</summary>
 public class PrivateArea : MonoBehaviour
 {
     public float m_radius = 10f;
-    /// <summary>The player id of who placed it, and of the players it lets in.</summary>
+    /// <summary>The player id of who placed it.</summary>
     public long m_creator;
-    public List<long> m_permitted = new List<long>();
 
     static readonly List<PrivateArea> s_all = new List<PrivateArea>();
 
@@ -143,7 +142,7 @@ public class PrivateArea : MonoBehaviour
 
     void OnDestroy() => s_all.Remove(this);
 
-    bool Permits(Player player) => player && (player.GetPlayerID() == m_creator || m_permitted.Contains(player.GetPlayerID()));
+    bool Permits(Player player) => player && player.GetPlayerID() == m_creator;
 
     /// <summary>False when the point (or a sphere of the radius round it) is inside a live ward that doesn't permit the local player.</summary>
     public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
@@ -160,7 +159,7 @@ public class PrivateArea : MonoBehaviour
 /// <summary>Routes for walking agents: a straight line, cut short before the first solid piece in the way.</summary>
 public class Pathfinding : MonoBehaviour
 {
-    public enum AgentType { Humanoid = 1, TrollSize, HugeSize, HorseSize, HumanoidNoSwim, HumanoidAvoidWater, Fish, HumanoidBig }
+    public enum AgentType { Humanoid = 1 }
 
     public static Pathfinding instance;
 

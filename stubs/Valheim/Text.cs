@@ -19,12 +19,6 @@ public class Localization
     {
         ["Use"] = "E",
         ["AltPlace"] = "Shift",
-        ["Attack"] = "Mouse 1",
-        ["Block"] = "Mouse 2",
-        ["Jump"] = "Space",
-        ["Crouch"] = "Ctrl",
-        ["Run"] = "Shift",
-        ["Remove"] = "Mouse 3",
     };
 
     // The game's own interface words the mod shows.

@@ -36,11 +36,11 @@ public static class Vanilla
         s_hammerTable = New("_HammerPieceTable", "Default").AddComponent<PieceTable>();
 
         // materials the pieces and items are drawn with
-        Material iron = PieceMaterial("ironchest", new Color(0.45f, 0.42f, 0.4f), 1f);
-        Material blackMetal = PieceMaterial("BlackMetalChest_mat", new Color(0.2f, 0.2f, 0.22f), 1f);
-        Material wood = PieceMaterial("woodwall", new Color(0.55f, 0.4f, 0.25f), 0f);
-        Material stone = PieceMaterial("stonewall", new Color(0.5f, 0.5f, 0.5f), 0f);
-        Material skin = ItemMaterial("animal_skin", new Color(0.45f, 0.32f, 0.25f));
+        Material iron = NewMaterial("ironchest", "Custom/Piece");
+        NewMaterial("BlackMetalChest_mat", "Custom/Piece");
+        Material wood = NewMaterial("woodwall", "Custom/Piece");
+        Material stone = NewMaterial("stonewall", "Custom/Piece");
+        Material skin = NewMaterial("animal_skin", "Standard");
 
         // building materials
         foreach (var (name, english, size) in new[]
@@ -55,11 +55,10 @@ public static class Vanilla
         })
             Item(name, english, name == "IronNails" ? 100 : 50, size, "model");
 
-        // food: honey, what the animals eat, the meats, jerky, cooked meats, meads and their bases
+        // food: honey, what the animals eat, the meats, jerky, meads and their bases
         Item("Honey", "Honey", 50, new Vector3(0.14f, 0.18f, 0.14f));
         Item("Raspberry", "Raspberries", 50, new Vector3(0.05f, 0.05f, 0.05f));
         Item("Carrot", "Carrot", 50, new Vector3(0.25f, 0.05f, 0.05f));
-        Item("CarrotSeeds", "Carrot seeds", 100, new Vector3(0.1f, 0.02f, 0.08f));
         foreach (var (name, english, length) in new[]
         {
             ("RawMeat", "Boar meat", 0.3f), ("WolfMeat", "Wolf meat", 0.3f), ("BjornMeat", "Bear meat", 0.35f),
@@ -69,14 +68,8 @@ public static class Vanilla
             ("MooseMeat", "Moose meat", 0.45f), ("BoneMawSerpentMeat", "Bone Maw meat", 0.5f),
         })
             Item(name, english, 20, new Vector3(length, 0.08f, length * 0.6f));
-        ItemDrop boarJerky = Item("BoarJerky", "Boar jerky", 20, new Vector3(0.25f, 0.02f, 0.08f), "attach",
-            ItemMaterial("BoarJerky_material", new Color(0.5f, 0.25f, 0.15f)));
-        Food(boarJerky, 23f, 23f, 2f, 1800f);
-        Food(Item("WolfJerky", "Wolf jerky", 20, new Vector3(0.27f, 0.02f, 0.08f), "attach",
-            ItemMaterial("WolfJerky_material", new Color(0.45f, 0.3f, 0.2f))), 33f, 33f, 3f, 1800f);
-        foreach (var (name, english) in new[] { ("CookedMeat", "Cooked boar meat"), ("CookedWolfMeat", "Cooked wolf meat"),
-                     ("CookedDeerMeat", "Cooked deer meat"), ("NeckTailGrilled", "Grilled neck tail") })
-            Item(name, english, 20, new Vector3(0.28f, 0.07f, 0.17f));
+        Item("BoarJerky", "Boar jerky", 20, new Vector3(0.25f, 0.02f, 0.08f), "attach", NewMaterial("BoarJerky_material", "Standard"));
+        Item("WolfJerky", "Wolf jerky", 20, new Vector3(0.27f, 0.02f, 0.08f));
         foreach (var (name, english) in new[] { ("MeadBaseTasty", "Mead base: Tasty"), ("MeadBaseHealthMinor", "Mead base: Minor healing") })
             Item(name, english, 10, new Vector3(0.2f, 0.3f, 0.2f));
         foreach (var (name, english) in new[] { ("MeadTasty", "Tasty mead"), ("MeadHealthMinor", "Minor healing mead") })
@@ -85,61 +78,48 @@ public static class Vanilla
         Item("Hammer", "Hammer", 1, new Vector3(0.15f, 0.5f, 0.1f)).m_itemData.m_shared.m_buildPieces = s_hammerTable;
 
         // pieces
-        Building("piece_table", "Wood table", Piece.PieceCategory.Furniture, new Vector3(1.6f, 0.8f, 0.9f), wood, ("Wood", 4));
-        CraftingStation forge = Building("forge", "Forge", Piece.PieceCategory.Crafting, new Vector3(1.6f, 1.4f, 1.2f), stone,
-            ("Stone", 4), ("Copper", 6)).AddComponent<CraftingStation>();
+        Building("piece_table", "Wood table", new Vector3(1.6f, 0.8f, 0.9f), wood);
+        CraftingStation forge = Building("forge", "Forge", new Vector3(1.6f, 1.4f, 1.2f), stone).AddComponent<CraftingStation>();
         forge.m_name = forge.GetComponent<Piece>().m_name;
-        CraftingStation cauldron = Building("piece_cauldron", "Cauldron", Piece.PieceCategory.Crafting, new Vector3(1f, 0.8f, 1f), iron,
-            ("Tin", 10)).AddComponent<CraftingStation>();
+        CraftingStation cauldron = Building("piece_cauldron", "Cauldron", new Vector3(1f, 0.8f, 1f), iron).AddComponent<CraftingStation>();
         cauldron.m_name = cauldron.GetComponent<Piece>().m_name;
 
-        GameObject fire = Building("fire_pit", "Campfire", Piece.PieceCategory.Misc, new Vector3(1.2f, 0.3f, 1.2f), stone, ("Stone", 5), ("Wood", 2));
-        fire.GetComponent<Piece>().m_comfortGroup = Piece.ComfortGroup.Fire;
-        fire.GetComponent<WearNTear>().m_materialType = WearNTear.MaterialType.Stone;
+        GameObject fire = Building("fire_pit", "Campfire", new Vector3(1.2f, 0.3f, 1.2f), stone);
         GameObject heat = New("_heat", "Default", fire.transform);
         heat.transform.localPosition = Vector3.up * 0.5f;
         SphereCollider warmth = heat.AddComponent<SphereCollider>();
         warmth.radius = 3f;
         warmth.isTrigger = true;
-        heat.AddComponent<EffectArea>().m_type = EffectArea.Type.Heat | EffectArea.Type.Fire;
+        heat.AddComponent<EffectArea>().m_type = EffectArea.Type.Heat;
 
-        Fermenter fermenter = Building("fermenter", "Fermenter", Piece.PieceCategory.Crafting, new Vector3(1.2f, 1.4f, 1.2f), wood,
-            ("FineWood", 30), ("Bronze", 5), ("Tar", 10)).AddComponent<Fermenter>();
-        fermenter.m_fermentationDuration = 2400f;
+        Fermenter fermenter = Building("fermenter", "Fermenter", new Vector3(1.2f, 1.4f, 1.2f), wood).AddComponent<Fermenter>();
         foreach (var (from, to) in new[] { ("MeadBaseTasty", "MeadTasty"), ("MeadBaseHealthMinor", "MeadHealthMinor") })
             fermenter.m_conversion.Add(new Fermenter.ItemConversion { m_from = ItemDropOf(from), m_to = ItemDropOf(to), m_producedItems = 6 });
 
-        CookingStation cooking = Building("piece_cookingstation", "Cooking station", Piece.PieceCategory.Crafting, new Vector3(1.4f, 1f, 0.6f), iron,
-            ("Flint", 2), ("Wood", 2)).AddComponent<CookingStation>();
-        cooking.m_name = cooking.GetComponent<Piece>().m_name;
-        foreach (var (from, to) in new[] { ("RawMeat", "CookedMeat"), ("WolfMeat", "CookedWolfMeat"), ("DeerMeat", "CookedDeerMeat"), ("NeckTail", "NeckTailGrilled") })
-            cooking.m_conversion.Add(new CookingStation.ItemConversion { m_from = ItemDropOf(from), m_to = ItemDropOf(to), m_cookTime = 25f });
+        Building("piece_cookingstation", "Cooking station", new Vector3(1.4f, 1f, 0.6f), iron).AddComponent<CookingStation>();
 
-        // recipes: jerky at the cauldron
-        AddRecipe("BoarJerky", 2, cauldron, 1, ("RawMeat", 1), ("Honey", 1));
-        AddRecipe("WolfJerky", 2, cauldron, 3, ("WolfMeat", 1), ("Honey", 1));
+        // recipes: the game's jerky, from a meat and a honey
+        AddRecipe("BoarJerky", 2, ("RawMeat", 1), ("Honey", 1));
+        AddRecipe("WolfJerky", 2, ("WolfMeat", 1), ("Honey", 1));
 
-        // creatures: boars and chickens that are tamed, eat and breed; a greyling that picks fights; the player
+        // creatures: boars that are tamed, eat and breed; hens that lay eggs that hatch into chicks; a greyling that
+        // picks fights; the player
         List<ItemDrop> boarFood = new List<ItemDrop> { ItemDropOf("Raspberry"), ItemDropOf("Carrot") };
-        List<ItemDrop> henFood = new List<ItemDrop> { ItemDropOf("CarrotSeeds") };
-        GameObject boar = Animal("Boar", "Boar", 1f, skin, boarFood, 600f, 1800f);
-        GameObject piggy = Animal("Boar_piggy", "Piggy", 0.5f, skin, boarFood, 600f, 1800f);
+        List<ItemDrop> henFood = new List<ItemDrop>();
+        GameObject boar = Animal("Boar", "Boar", 1f, skin, boarFood);
+        GameObject piggy = Animal("Boar_piggy", "Piggy", 0.5f, skin, boarFood);
         Grows(piggy, boar, 3000f);
-        Breeds(boar, piggy, 60f);
-        GameObject hen = Animal("Hen", "Hen", 0.5f, skin, henFood, 600f, 1800f);
-        GameObject chick = Animal("Chicken", "Chick", 0.3f, skin, henFood, 600f, 1800f);
+        Breeds(boar, piggy);
+        GameObject hen = Animal("Hen", "Hen", 0.5f, skin, henFood);
+        GameObject chick = Animal("Chicken", "Chick", 0.3f, skin, henFood);
         Grows(chick, hen, 1800f);
-        Breeds(hen, egg.gameObject, 60f);
-        EggGrow grow = egg.gameObject.AddComponent<EggGrow>();
-        grow.m_grownPrefab = chick;
-        grow.m_growTime = 1800f;
-        grow.m_tamed = true;
+        Breeds(hen, egg.gameObject);
+        egg.gameObject.AddComponent<EggGrow>().m_grownPrefab = chick;
 
         GameObject greyling = Creature<Humanoid>("Greyling", "Greyling", 0.8f, skin, Character.Faction.ForestMonsters, "enemy_greyling");
         greyling.AddComponent<MonsterAI>();
 
-        GameObject player = Creature<Player>("Player", "Viking", 1f, skin, Character.Faction.Players, "player");
-        player.GetComponent<Player>().m_walkSpeed = 2f;
+        Creature<Player>("Player", "Viking", 1f, skin, Character.Faction.Players, "player");
 
         foreach (GameObject prefab in Prefabs) Jotunn.Managers.PrefabManager.Cache.Register(prefab);
         foreach (Material material in Materials) Jotunn.Managers.PrefabManager.Cache.Register(material);
@@ -194,14 +174,12 @@ public static class Vanilla
     }
 
     /// <summary>A live instance of a prefab of ZNetScene (or of the game's own); an item is put into the world as dropped.</summary>
-    public static GameObject Spawn(string prefab, Vector3 position) => Spawn(prefab, position, Quaternion.identity);
-
-    public static GameObject Spawn(string prefab, Vector3 position, Quaternion rotation)
+    public static GameObject Spawn(string prefab, Vector3 position)
     {
         GameObject source = ZNetScene.instance ? ZNetScene.instance.GetPrefab(prefab) : null;
         if (!source) source = Prefab(prefab);
         if (!source) return null;
-        GameObject go = Object.Instantiate(source, position, rotation);
+        GameObject go = Object.Instantiate(source, position, Quaternion.identity);
         ItemDrop item = go.GetComponent<ItemDrop>();
         if (item) ItemDrop.OnCreateNew(item);
         return go;
@@ -223,24 +201,9 @@ public static class Vanilla
         return "$" + key;
     }
 
-    static Material PieceMaterial(string name, Color color, float metallic)
+    static Material NewMaterial(string name, string shader)
     {
-        Material material = new Material(Shader.Find("Custom/Piece")) { name = name };
-        material.SetColor("_Color", color);
-        material.SetFloat("_Metallic", metallic);
-        material.SetFloat("_BumpScale", 1f);
-        material.SetFloat("_MetallicAlphaGloss", 0.3f);
-        material.SetColor("_MetalColor", Color.white);
-        material.SetFloat("_ValueNoise", 0.5f);
-        material.SetFloat("_ValueNoiseVertex", 1f);
-        Materials.Add(material);
-        return material;
-    }
-
-    static Material ItemMaterial(string name, Color color)
-    {
-        Material material = new Material(Shader.Find("Standard")) { name = name };
-        material.SetColor("_Color", color);
+        Material material = new Material(Shader.Find(shader)) { name = name };
         Materials.Add(material);
         return material;
     }
@@ -254,7 +217,7 @@ public static class Vanilla
     }
 
     /// <summary>
-    /// An item prefab: ItemDrop (a "$item_…" name, its stack size, m_dropPrefab itself), ZNetView, Rigidbody and a
+    /// An item prefab: ItemDrop (a "$item_…" name, its stack size and icon, m_dropPrefab itself), ZNetView, Rigidbody and a
     /// box collider on the "item" layer, a child model (named attach or model) drawn with its own material, and its sparkles.
     /// </summary>
     static ItemDrop Item(string name, string english, int stack, Vector3 size, string model = "attach", Material material = null)
@@ -263,9 +226,7 @@ public static class Vanilla
         go.AddComponent<ZNetView>();
         ItemDrop drop = go.AddComponent<ItemDrop>();
         ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
-        string key = "item_" + name.ToLowerInvariant();
-        shared.m_name = Word(key, english);
-        shared.m_description = Word(key + "_description", english + ", as the game has it.");
+        shared.m_name = Word("item_" + name.ToLowerInvariant(), english);
         shared.m_maxStackSize = stack;
         shared.m_icons = new[] { Icon(name) };
         drop.m_itemData.m_dropPrefab = go;
@@ -273,44 +234,25 @@ public static class Vanilla
         go.AddComponent<BoxCollider>().size = size;
         GameObject look = New(model, "item", go.transform);
         look.AddComponent<MeshFilter>().sharedMesh = Box(name, size, Vector3.zero);
-        look.AddComponent<MeshRenderer>().sharedMaterial = material ? material : ItemMaterial(name + "_mat", new Color(0.6f, 0.5f, 0.4f));
+        look.AddComponent<MeshRenderer>().sharedMaterial = material ? material : NewMaterial(name + "_mat", "Standard");
         New("fx_ItemSparkles", "item", go.transform).AddComponent<ParticleSystem>();
         Items.Add(go);
         Prefabs.Add(go);
         return drop;
     }
 
-    static void Food(ItemDrop item, float health, float stamina, float regen, float time)
-    {
-        ItemDrop.ItemData.SharedData shared = item.m_itemData.m_shared;
-        shared.m_food = health;
-        shared.m_foodStamina = stamina;
-        shared.m_foodRegen = regen;
-        shared.m_foodBurnTime = time;
-        shared.m_weight = 0.5f;
-    }
-
     /// <summary>
-    /// A piece prefab on the "piece" layer: ZNetView, Piece (name, category, cost), WearNTear, and a child model "New"
+    /// A piece prefab on the "piece" layer: ZNetView, Piece (name, icon), WearNTear, and a child model "New"
     /// with its mesh and box collider; it is offered by the Hammer.
     /// </summary>
-    static GameObject Building(string name, string english, Piece.PieceCategory category, Vector3 size, Material material, params (string item, int amount)[] cost)
+    static GameObject Building(string name, string english, Vector3 size, Material material)
     {
         GameObject go = New(name, "piece");
         go.AddComponent<ZNetView>();
         Piece piece = go.AddComponent<Piece>();
         piece.m_name = Word(name.StartsWith("piece_") ? name : "piece_" + name.Replace("_", ""), english);
-        piece.m_description = Word(piece.m_name.Substring(1) + "_description", english + ", as the game has it.");
-        piece.m_category = category;
         piece.m_icon = Icon(name);
-        piece.m_resources = cost.Select(c => new Piece.Requirement { m_resItem = ItemDropOf(c.item), m_amount = c.amount, m_recover = true }).ToArray();
-        if (name == "piece_table")
-        {
-            piece.m_comfort = 1;
-            piece.m_comfortGroup = Piece.ComfortGroup.Table;
-        }
-        WearNTear wear = go.AddComponent<WearNTear>();
-        wear.m_materialType = WearNTear.MaterialType.Wood;
+        go.AddComponent<WearNTear>();
         GameObject model = New("New", "piece", go.transform);
         Vector3 center = new Vector3(0f, size.y / 2f, 0f);
         model.AddComponent<MeshFilter>().sharedMesh = Box(name, size, center);
@@ -318,21 +260,17 @@ public static class Vanilla
         BoxCollider box = model.AddComponent<BoxCollider>();
         box.size = size;
         box.center = center;
-        wear.m_new = wear.m_worn = wear.m_broken = model;
-        wear.m_fragmentRoots = new[] { model };
         s_hammerTable.m_pieces.Add(go);
         Prefabs.Add(go);
         return go;
     }
 
-    static void AddRecipe(string item, int amount, CraftingStation station, int level, params (string item, int amount)[] cost)
+    static void AddRecipe(string item, int amount, params (string item, int amount)[] cost)
     {
         Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
         recipe.name = "Recipe_" + item;
         recipe.m_item = ItemDropOf(item);
         recipe.m_amount = amount;
-        recipe.m_craftingStation = station;
-        recipe.m_minStationLevel = level;
         recipe.m_resources = cost.Select(c => new Piece.Requirement { m_resItem = ItemDropOf(c.item), m_amount = c.amount, m_recover = true }).ToArray();
         Recipes.Add(recipe);
     }
@@ -388,14 +326,11 @@ public static class Vanilla
     }
 
     /// <summary>A tameable animal: its body, MonsterAI eating the food, Tameable.</summary>
-    static GameObject Animal(string name, string english, float scale, Material material, List<ItemDrop> food, float fedDuration, float tamingTime)
+    static GameObject Animal(string name, string english, float scale, Material material, List<ItemDrop> food)
     {
         GameObject go = Creature<Humanoid>(name, english, scale, material, Character.Faction.AnimalsVeg, "enemy_" + name.ToLowerInvariant());
-        MonsterAI ai = go.AddComponent<MonsterAI>();
-        ai.m_consumeItems = new List<ItemDrop>(food);
-        Tameable tame = go.AddComponent<Tameable>();
-        tame.m_fedDuration = fedDuration;
-        tame.m_tamingTime = tamingTime;
+        go.AddComponent<MonsterAI>().m_consumeItems = new List<ItemDrop>(food);
+        go.AddComponent<Tameable>();
         return go;
     }
 
@@ -406,12 +341,7 @@ public static class Vanilla
         grow.m_growTime = time;
     }
 
-    static void Breeds(GameObject parent, GameObject offspring, float pregnancy)
-    {
-        Procreation procreation = parent.AddComponent<Procreation>();
-        procreation.m_offspring = offspring;
-        procreation.m_pregnancyDuration = pregnancy;
-    }
+    static void Breeds(GameObject parent, GameObject offspring) => parent.AddComponent<Procreation>().m_offspring = offspring;
 
     static Transform Bone(string name, Transform parent, Vector3 local)
     {

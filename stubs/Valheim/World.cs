@@ -201,9 +201,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID;
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
-    public override string ToString() => UserID + ":" + ID;
 }
 
 /// <summary>A networked object's data: typed values by key.</summary>
@@ -218,7 +215,6 @@ public class ZDO
 
     public bool IsValid() => !m_destroyed;
 
-    public long GetOwner() => m_owner;
     public void SetOwner(long owner) => m_owner = owner;
 
     public void Set(string name, string value) => m_values[name] = value;
@@ -264,11 +260,9 @@ public static class Utils
     }
 
     /// <summary>The prefab an object was made from: its name without "(Clone)" or a " (1)" suffix.</summary>
-    public static string GetPrefabName(GameObject go) => GetPrefabName(go.name);
-
-    public static string GetPrefabName(string name)
+    public static string GetPrefabName(GameObject go)
     {
-        int cut = name.IndexOf('(');
-        return cut >= 0 ? name.Substring(0, cut).TrimEnd() : name;
+        int cut = go.name.IndexOf('(');
+        return cut >= 0 ? go.name.Substring(0, cut).TrimEnd() : go.name;
     }
 }
