@@ -66,7 +66,10 @@ namespace EvlaLio
 		// written as text beside the assets.
 		internal static void Save(Character animal, Transform head, Transform neck)
 		{
-			if (!Capture || !animal || !neck || !saved.Add(Utils.GetPrefabName(animal.gameObject)))
+			if (!Capture || !animal || !neck)
+				return;
+			string prefab = Utils.GetPrefabName(animal.gameObject);
+			if (!saved.Add(prefab))
 				return;
 			var sb = new StringBuilder();
 			sb.Append("head ").Append(head ? M(head.localToWorldMatrix) : "none").Append('\n');
@@ -80,7 +83,7 @@ namespace EvlaLio
 				foreach (var point in points)
 					sb.Append(V(point)).Append('\n');
 			}
-			System.IO.File.WriteAllText(System.IO.Path.Combine(Assets.Dir, "neck_" + Utils.GetPrefabName(animal.gameObject) + ".txt"), sb.ToString());
+			System.IO.File.WriteAllText(System.IO.Path.Combine(Assets.Dir, "neck_" + prefab + ".txt"), sb.ToString());
 		}
 	}
 }

@@ -102,8 +102,6 @@ internal static class Host
         Assert.Empty(Engine.Errors);
     }
 
-    internal static GameObject Spawn(string prefab, Vector3 at) => Vanilla.Spawn(prefab, at);
-
     internal static ItemDrop.ItemData Give(Player player, string prefab, int amount)
     {
         var inventory = player.GetInventory();

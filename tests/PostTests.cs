@@ -11,7 +11,7 @@ public class PostTests
 {
     static Tameable Tamed(string prefab, Vector3 at)
     {
-        var animal = Host.Spawn(prefab, at).GetComponent<Character>();
+        var animal = Vanilla.Spawn(prefab, at).GetComponent<Character>();
         animal.SetTamed(true);
         return animal.GetComponent<Tameable>();
     }
@@ -129,7 +129,7 @@ public class PostTests
         Assert.Equal(4f, ai.m_randomMoveRange);
 
         var target = AccessTools.FieldRefAccess<MonsterAI, Character>("m_targetCreature");
-        var greyling = Host.Spawn("Greyling", held + new Vector3(0f, 0f, 10f));
+        var greyling = Vanilla.Spawn("Greyling", held + new Vector3(0f, 0f, 10f));
         greyling.GetComponent<MonsterAI>().enabled = false;
         Host.Run(0.1f);
         Assert.Null(target(ai));

@@ -13,7 +13,7 @@ public class RoostTests
 
     private static ItemDrop Egg(Vector3 at, int stack = 1, int quality = 1)
     {
-        var egg = Host.Spawn("ChickenEgg", at).GetComponent<ItemDrop>();
+        var egg = Vanilla.Spawn("ChickenEgg", at).GetComponent<ItemDrop>();
         egg.m_itemData.m_quality = quality;
         egg.SetStack(stack);
         return egg;
@@ -33,7 +33,7 @@ public class RoostTests
         var roost = Roost(At);
         var stack = Egg(At + new Vector3(4f, 0f, 0f), 5);
         var far = Egg(At + new Vector3(15f, 0f, 0f));
-        Host.Spawn("fire_pit", At + new Vector3(-7f, 0f, 0f));
+        Vanilla.Spawn("fire_pit", At + new Vector3(-7f, 0f, 0f));
         var warm = Egg(At + new Vector3(-7f, 0f, 1f));
         warm.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_growStart, (float)ZNet.instance.GetTimeSeconds());
         Host.Run(3.5f);
@@ -73,8 +73,8 @@ public class RoostTests
         Host.World();
         Host.Setting<int>("Roost flock size").Value = 2;
         var roost = Roost(At);
-        Host.Spawn("fire_pit", At + new Vector3(2f, 0f, 0f));
-        Host.Spawn("Hen", At + new Vector3(-3f, 0f, 0f));
+        Vanilla.Spawn("fire_pit", At + new Vector3(2f, 0f, 0f));
+        Vanilla.Spawn("Hen", At + new Vector3(-3f, 0f, 0f));
         Egg(At + new Vector3(-4f, 0f, 2f), 3, 2);
         Host.Run(3.5f);
         Assert.Equal("ChickenEgg@2:3", Eggs(roost));
@@ -146,7 +146,7 @@ public class RoostTests
         Host.World();
         var flock = Host.Setting<int>("Roost flock size");
         var roost = Roost(At);
-        var fire = Host.Spawn("fire_pit", At + new Vector3(2f, 0f, 0f));
+        var fire = Vanilla.Spawn("fire_pit", At + new Vector3(2f, 0f, 0f));
         Egg(At + new Vector3(-4f, 0f, 2f), 3);
         Host.Run(3.5f);
         var starts = Warming(roost).Split(';').Select(float.Parse).ToArray();
@@ -155,7 +155,7 @@ public class RoostTests
         Assert.Equal(300, starts[2] - starts[1], 0.01);
         Assert.Contains("Warming 3 eggs: next chick in 30 min", roost.GetHoverText());
 
-        for (int i = 0; i < 4; i++) Host.Spawn("Hen", At + new Vector3(-3f, 0f, i));
+        for (int i = 0; i < 4; i++) Vanilla.Spawn("Hen", At + new Vector3(-3f, 0f, i));
         Host.Run(3.5f);
         Assert.Equal(starts.Take(2), Warming(roost).Split(';').Select(float.Parse)); // room for two: the last goes
 

@@ -17,7 +17,7 @@ public class TroughTests
 
     private static Tameable Boar(Vector3 at)
     {
-        var boar = Host.Spawn("Boar", at);
+        var boar = Vanilla.Spawn("Boar", at);
         boar.GetComponent<Character>().SetTamed(true);
         return boar.GetComponent<Tameable>();
     }
@@ -163,7 +163,7 @@ public class TroughTests
         var fence = Enumerable.Range(-5, 11)
             .Select(i => Host.Place<WearNTear>("piece_table", at + new Vector3(i * 1.6f, 0f, -8f))).ToList();
         var grazing = Boar(at + new Vector3(-15f, 0f, 0f));
-        var carrot = Host.Spawn("Carrot", at + new Vector3(-18f, 0f, 0f));
+        var carrot = Vanilla.Spawn("Carrot", at + new Vector3(-18f, 0f, 0f));
 
         Host.Run(12f);
         Assert.False(carrot);
@@ -183,7 +183,7 @@ public class TroughTests
     {
         var player = Host.World();
         var trough = Filled(player, 30);
-        Host.Spawn("Raspberry", trough.transform.TransformPoint(Trough.BowlFloor + Vector3.up * 0.12f)); // not a bait
+        Vanilla.Spawn("Raspberry", trough.transform.TransformPoint(Trough.BowlFloor + Vector3.up * 0.12f)); // not a bait
         Assert.NotNull(trough.Dispense("Raspberry"));
         Assert.Null(trough.Dispense("Raspberry"));
         for (int i = 0; i < 3; i++)
