@@ -44,10 +44,15 @@ internal static class Host
     internal static void Load(string configDir) =>
         Plugin = Chainloader.LoadPlugin(typeof(EvlaLio.Plugin), typeof(EvlaLio.Plugin).Assembly.Location, configDir);
 
-    /// <summary>The game ending and starting again: the process's patches go, and the plugin loads anew.</summary>
+    /// <summary>
+    /// The game ending and starting again: its patches go, and the plugin loads anew. Only this game's methods are
+    /// unpatched: a game of its own in another load context (FreshGameTests) shares Harmony but keeps its patches.
+    /// </summary>
     internal static void Restart(string configDir)
     {
-        new Harmony(EvlaLio.Plugin.Id).UnpatchAll(EvlaLio.Plugin.Id);
+        var harmony = new Harmony(EvlaLio.Plugin.Id);
+        foreach (var method in Harmony.GetAllPatchedMethods().Where(m => m.DeclaringType!.Assembly == typeof(Vanilla).Assembly).ToList())
+            harmony.Unpatch(method, HarmonyPatchType.All, EvlaLio.Plugin.Id);
         Load(configDir);
     }
 
