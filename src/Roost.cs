@@ -295,6 +295,7 @@ namespace EvlaLio
                     continue;
                 }
                 GameObject shown = Instantiate(item, eggModels.transform, false);
+                Looks.Restore(item, shown);
                 Trough.Strip(shown);
                 int cubby = i / (int)MaxShownPerCubby;
                 int slot = i % (int)MaxShownPerCubby;

@@ -297,6 +297,7 @@ public class Trough : MonoBehaviour, Hoverable, Interactable
         for (; placed < pool.Count; placed++)
         {
             var copy = Instantiate(pool[placed], foodModels.transform, false);
+            Looks.Restore(pool[placed], copy);
             Strip(copy);
             float want = pool.Count == 1
                 ? 0f

@@ -100,7 +100,12 @@ public class RoostTests
         var roost = Roost(At);
         Egg(At + Vector3.right, 14);
         Egg(At + -Vector3.right, 1, 3);
-        Host.Run(3.5f);
+        // Something changes the egg's look after the game made it: the cubbies still show the game's.
+        var look = ObjectDB.instance.GetItemPrefab("ChickenEgg").GetComponentInChildren<MeshRenderer>(true);
+        var made = look.sharedMaterial;
+        look.sharedMaterial = new Material(made) { name = "repainted" };
+        try { Host.Run(3.5f); }
+        finally { look.sharedMaterial = made; }
         var hover = roost.GetHoverText();
         Assert.StartsWith("Gullinkambi's Roost (15/60)\n14 Egg, 1 Egg ★★\n", hover);
         Assert.Contains("[<color=yellow><b>E</b></color>] Gather eggs: On", hover);
@@ -108,6 +113,7 @@ public class RoostTests
         var models = roost.transform.Find("Eggs");
         Assert.True(models.gameObject.activeSelf);
         Assert.Equal(12, models.Cast<Transform>().Count());
+        Assert.All(models.GetComponentsInChildren<MeshRenderer>(true), part => Assert.Same(made, part.sharedMaterial));
 
         roost.GetComponent<WearNTear>().Break();
         Assert.False(roost);

@@ -98,8 +98,17 @@ public class TroughTests
         var player = Host.World();
         var empty = Host.Place<Trough>(Plugin.TroughPiece, new Vector3(5f, 0f, 0f));
         Assert.DoesNotContain("Take the food back", empty.GetHoverText());
-        var trough = Filled(player, 30, 20);
-        Host.Run(1f);
+        // Something changes the raspberry's look after the game made it: the bowl still shows the game's.
+        var look = ObjectDB.instance.GetItemPrefab("Raspberry").GetComponentInChildren<MeshRenderer>(true);
+        var made = look.sharedMaterial;
+        look.sharedMaterial = new Material(made) { name = "repainted" };
+        Trough trough;
+        try
+        {
+            trough = Filled(player, 30, 20);
+            Host.Run(1f);
+        }
+        finally { look.sharedMaterial = made; }
         var hover = trough.GetHoverText();
         Assert.StartsWith("Gullinbursti's Trough (50/100)\n30 Raspberries, 20 Carrot\n", hover);
         Assert.Contains("[<color=yellow><b>1-8</b></color>] Add food from your hotbar", hover);
@@ -113,6 +122,7 @@ public class TroughTests
             Assert.InRange(Mathf.Abs(model.localPosition.z), 0f, 0.23f);
             Assert.Empty(model.GetComponentsInChildren<Collider>(true));
         }
+        Assert.All(food.GetComponentsInChildren<MeshRenderer>(true), part => Assert.NotEqual("repainted", part.sharedMaterial.name));
         Host.Setting<bool>("Trough food in the bowl").Value = false;
         Host.Run(1f);
         Assert.Null(trough.transform.Find("Food"));
