@@ -114,6 +114,18 @@ internal static class Host
         return inventory.GetAllItems().Last(item => item.m_dropPrefab.name == prefab);
     }
 
+    /// <summary>Something changes an item's look after the game made it: runs this with the item's model repainted,
+    /// then puts the game's material back and returns it.</summary>
+    internal static Material Repainted(string prefab, Action during)
+    {
+        var look = ObjectDB.instance.GetItemPrefab(prefab).GetComponentInChildren<MeshRenderer>(true);
+        var made = look.sharedMaterial;
+        look.sharedMaterial = new Material(made) { name = "repainted" };
+        try { during(); }
+        finally { look.sharedMaterial = made; }
+        return made;
+    }
+
     internal static string LastMessage(Player player) => player.m_messages.LastOrDefault() ?? "";
 
     internal static List<ItemDrop> Dropped(string prefab) =>

@@ -107,16 +107,12 @@ public class RackTests
     {
         var player = Host.World();
         var rack = Rack();
-        // Something changes the honey's look after the game made it: the rack still shows the game's.
-        var look = ObjectDB.instance.GetItemPrefab("Honey").GetComponentInChildren<MeshRenderer>(true);
-        var made = look.sharedMaterial;
-        look.sharedMaterial = new Material(made) { name = "repainted" };
-        try
+        // The rack still shows the honey as the game made it.
+        var made = Host.Repainted("Honey", () =>
         {
             Hang(rack, player, 1);
             Host.Run(1.2f);
-        }
-        finally { look.sharedMaterial = made; }
+        });
         var hook = rack.transform.Find("Hook0");
         Assert.Equal(new[] { "Honey", "RawMeat" }, hook.Cast<Transform>().Select(t => t.name));
         var honey = hook.Find("Honey");

@@ -100,12 +100,8 @@ public class RoostTests
         var roost = Roost(At);
         Egg(At + Vector3.right, 14);
         Egg(At + -Vector3.right, 1, 3);
-        // Something changes the egg's look after the game made it: the cubbies still show the game's.
-        var look = ObjectDB.instance.GetItemPrefab("ChickenEgg").GetComponentInChildren<MeshRenderer>(true);
-        var made = look.sharedMaterial;
-        look.sharedMaterial = new Material(made) { name = "repainted" };
-        try { Host.Run(3.5f); }
-        finally { look.sharedMaterial = made; }
+        // The cubbies still show the eggs as the game made them.
+        var made = Host.Repainted("ChickenEgg", () => Host.Run(3.5f));
         var hover = roost.GetHoverText();
         Assert.StartsWith("Gullinkambi's Roost (15/60)\n14 Egg, 1 Egg ★★\n", hover);
         Assert.Contains("[<color=yellow><b>E</b></color>] Gather eggs: On", hover);

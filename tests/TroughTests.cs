@@ -98,17 +98,13 @@ public class TroughTests
         var player = Host.World();
         var empty = Host.Place<Trough>(Plugin.TroughPiece, new Vector3(5f, 0f, 0f));
         Assert.DoesNotContain("Take the food back", empty.GetHoverText());
-        // Something changes the raspberry's look after the game made it: the bowl still shows the game's.
-        var look = ObjectDB.instance.GetItemPrefab("Raspberry").GetComponentInChildren<MeshRenderer>(true);
-        var made = look.sharedMaterial;
-        look.sharedMaterial = new Material(made) { name = "repainted" };
-        Trough trough;
-        try
+        // The bowl still shows the raspberries as the game made them.
+        Trough trough = null!;
+        Host.Repainted("Raspberry", () =>
         {
             trough = Filled(player, 30, 20);
             Host.Run(1f);
-        }
-        finally { look.sharedMaterial = made; }
+        });
         var hover = trough.GetHoverText();
         Assert.StartsWith("Gullinbursti's Trough (50/100)\n30 Raspberries, 20 Carrot\n", hover);
         Assert.Contains("[<color=yellow><b>1-8</b></color>] Add food from your hotbar", hover);
