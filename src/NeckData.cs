@@ -44,7 +44,8 @@ namespace EvlaLio
 			score = 0f;
 			try
 			{
-				// The true argument bakes with the renderer's scale; any exception returns null,
+				// The true argument bakes with the renderer's scale, so the vertices come out without it
+				// and the full transform below applies it once; any exception returns null,
 				// and how and score keep their starting values.
 				skin.BakeMesh(baked, true);
 			}
