@@ -137,7 +137,7 @@ namespace EvlaLio
             if (!now && Time.time < nextCover) return;
             nextCover = Time.time + CoverEvery;
 
-            Cover.GetCoverForPoint(transform.TransformPoint(RoofCheck * 1.5f), out float cover, out hasRoof, 0.5f);
+            Cover.GetCoverForPoint(transform.TransformPoint(RoofCheck * Size), out float cover, out hasRoof, 0.5f);
             exposed = cover < 0.7f;
             if (!exposed && hasRoof) return;
 

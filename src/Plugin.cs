@@ -357,10 +357,10 @@ public class Plugin : BaseUnityPlugin
             return;
         }
 
-        // 1.21 is also the scale passed to every AddBox below, which keeps the colliders in step
-        // with the mesh. A null mesh ends the method without adding the piece, and troughPiece
-        // stays null.
-        var mesh = Assets.LoadMesh("trough", 1.21f);
+        // Trough.Size (1.21) is also the scale passed to every AddBox below, which keeps the
+        // colliders in step with the mesh. A null mesh ends the method without adding the piece,
+        // and troughPiece stays null.
+        var mesh = Assets.LoadMesh("trough", Trough.Size);
         if (!mesh) return;
 
         var look = new PieceLook("trough", brightness: 1, shine: 0.6f, templateName: "ironchest");
@@ -370,14 +370,14 @@ public class Plugin : BaseUnityPlugin
         Rebuild(prefab, mesh, look.Material);
 
         // the collider is the trough itself
-        AddBox(prefab, "Floor", new Vector3(0, 0.110f, 0), new Vector3(1.52f, 0.215f, 0.52f), 1.21f);
+        AddBox(prefab, "Floor", new Vector3(0, 0.110f, 0), new Vector3(1.52f, 0.215f, 0.52f), Trough.Size);
         // Worked example for the floor above: centre (0, 0.110, 0) and size (1.52, 0.215, 0.52)
         // times 1.21 give centre (0, 0.1331, 0) and size (1.8392, 0.26015, 0.6292). This side and
         // the next mirror each other at z = ±0.25.
-        AddBox(prefab, "Side", new Vector3(0, 0.280f, +0.25f), new Vector3(1.52f, 0.140f, 0.06f), 1.21f);
-        AddBox(prefab, "Side", new Vector3(0, 0.280f, -0.25f), new Vector3(1.52f, 0.140f, 0.06f), 1.21f);
-        AddBox(prefab, "End", new Vector3(+0.88f, 0.250f, 0), new Vector3(0.24f, 0.50f, 0.42f), 1.21f);
-        AddBox(prefab, "End", new Vector3(-0.88f, 0.250f, 0), new Vector3(0.24f, 0.50f, 0.42f), 1.21f);
+        AddBox(prefab, "Side", new Vector3(0, 0.280f, +0.25f), new Vector3(1.52f, 0.140f, 0.06f), Trough.Size);
+        AddBox(prefab, "Side", new Vector3(0, 0.280f, -0.25f), new Vector3(1.52f, 0.140f, 0.06f), Trough.Size);
+        AddBox(prefab, "End", new Vector3(+0.88f, 0.250f, 0), new Vector3(0.24f, 0.50f, 0.42f), Trough.Size);
+        AddBox(prefab, "End", new Vector3(-0.88f, 0.250f, 0), new Vector3(0.24f, 0.50f, 0.42f), Trough.Size);
 
         // Rebuild keeps WearNTear, so this lookup finds it. The material type is set explicitly:
         // Wood here, and Stone for the lick.
@@ -428,7 +428,7 @@ public class Plugin : BaseUnityPlugin
             return;
         }
 
-        var mesh = Assets.LoadMesh("roost", 1.3f);
+        var mesh = Assets.LoadMesh("roost", Roost.Size);
         if (!mesh) return;
 
         var look = new PieceLook("roost", 1, -1, "BlackMetalChest_mat", null, 0);
@@ -436,17 +436,17 @@ public class Plugin : BaseUnityPlugin
         Rebuild(prefab, mesh, look.Material);
 
         // the case and the lifted lid
-        AddBox(prefab, "Base", new Vector3(0, 0.120f, 0), new Vector3(1.50f, 0.245f, 0.50f), 1.3f);
+        AddBox(prefab, "Base", new Vector3(0, 0.120f, 0), new Vector3(1.50f, 0.245f, 0.50f), Roost.Size);
         // The lid box is wider and deeper than the base (1.60 × 0.64 against 1.50 × 0.50) and sits
         // higher, so it overhangs the body on all sides.
-        AddBox(prefab, "Lid", new Vector3(0, 0.520f, 0), new Vector3(1.60f, 0.190f, 0.64f), 1.3f);
-        AddBox(prefab, "Back", new Vector3(0, 0.335f, -0.19f), new Vector3(1.50f, 0.190f, 0.09f), 1.3f);
-        AddBox(prefab, "Side", new Vector3(+0.715f, 0.335f, 0), new Vector3(0.07f, 0.190f, 0.45f), 1.3f);
-        AddBox(prefab, "Side", new Vector3(-0.715f, 0.335f, 0), new Vector3(0.07f, 0.190f, 0.45f), 1.3f);
+        AddBox(prefab, "Lid", new Vector3(0, 0.520f, 0), new Vector3(1.60f, 0.190f, 0.64f), Roost.Size);
+        AddBox(prefab, "Back", new Vector3(0, 0.335f, -0.19f), new Vector3(1.50f, 0.190f, 0.09f), Roost.Size);
+        AddBox(prefab, "Side", new Vector3(+0.715f, 0.335f, 0), new Vector3(0.07f, 0.190f, 0.45f), Roost.Size);
+        AddBox(prefab, "Side", new Vector3(-0.715f, 0.335f, 0), new Vector3(0.07f, 0.190f, 0.45f), Roost.Size);
         // The end posts are the tallest boxes. Centred at 0.42 with a height of 0.84, they run
         // from 0 to 0.84 before the 1.3 scale and up to 1.092 after it.
-        AddBox(prefab, "End", new Vector3(+0.850f, 0.420f, 0), new Vector3(0.20f, 0.840f, 0.22f), 1.3f);
-        AddBox(prefab, "End", new Vector3(-0.850f, 0.420f, 0), new Vector3(0.20f, 0.840f, 0.22f), 1.3f);
+        AddBox(prefab, "End", new Vector3(+0.850f, 0.420f, 0), new Vector3(0.20f, 0.840f, 0.22f), Roost.Size);
+        AddBox(prefab, "End", new Vector3(-0.850f, 0.420f, 0), new Vector3(0.20f, 0.840f, 0.22f), Roost.Size);
 
         var wnt = prefab.GetComponent<WearNTear>();
         wnt.m_materialType = WearNTear.MaterialType.Wood;
@@ -494,7 +494,7 @@ public class Plugin : BaseUnityPlugin
             return;
         }
 
-        var mesh = Assets.LoadMesh("cask", 1.5f);
+        var mesh = Assets.LoadMesh("cask", Cask.Size);
         if (!mesh) return;
 
         // the hoops are their own mesh and material
@@ -505,7 +505,7 @@ public class Plugin : BaseUnityPlugin
         var model = Rebuild(prefab, mesh, look.Material);
 
         // A missing hoops mesh only drops the hoops; the cask itself is still built.
-        var hoops = Assets.LoadMesh("caskhoops", 1.5f);
+        var hoops = Assets.LoadMesh("caskhoops", Cask.Size);
         if (hoops)
         {
             // The hoops object shares the prefab's layer and is parented with worldPositionStays
@@ -520,10 +520,10 @@ public class Plugin : BaseUnityPlugin
         }
 
         // the barrel covers the body, and the cradle is the foot it stands on
-        AddBox(prefab, "Barrel", new Vector3(0.055f, 1.190f, 0), new Vector3(1.710f, 1.780f, 1.810f), 1.5f);
+        AddBox(prefab, "Barrel", new Vector3(0.055f, 1.190f, 0), new Vector3(1.710f, 1.780f, 1.810f), Cask.Size);
         // Before scaling, the barrel box spans y from 0.30 to 2.08 and overlaps the cradle, which
         // covers 0 to 0.40. Times 1.5, that becomes 0.45 to 3.12 and 0 to 0.60.
-        AddBox(prefab, "Cradle", new Vector3(0.064f, 0.200f, 0), new Vector3(1.870f, 0.400f, 1.640f), 1.5f);
+        AddBox(prefab, "Cradle", new Vector3(0.064f, 0.200f, 0), new Vector3(1.870f, 0.400f, 1.640f), Cask.Size);
 
         var wnt = prefab.GetComponent<WearNTear>();
         wnt.m_materialType = WearNTear.MaterialType.Wood;
@@ -574,17 +574,17 @@ public class Plugin : BaseUnityPlugin
         }
 
         // The lick uses scale 1, so the box numbers below are already in final units.
-        var mesh = Assets.LoadMesh("lick", 1f);
+        var mesh = Assets.LoadMesh("lick", Lick.Size);
         if (!mesh) return;
 
         var look = new PieceLook("lick", brightness: 1, shine: 0, templateName: "ironchest");
         var prefab = custom.PiecePrefab!;
         Rebuild(prefab, mesh, look.Material);
 
-        AddBox(prefab, "Base", new Vector3(0, 0.225f, 0), new Vector3(1.00f, 0.450f, 0.78f), 1f);
+        AddBox(prefab, "Base", new Vector3(0, 0.225f, 0), new Vector3(1.00f, 0.450f, 0.78f), Lick.Size);
         // The base fills 0 to 0.45 above the ground. This back block rises from 0.44 to 1.14 at z
         // = −0.31, just touching the top of the base.
-        AddBox(prefab, "Back", new Vector3(0.010f, 0.790f, -0.310f), new Vector3(0.72f, 0.700f, 0.17f), 1f);
+        AddBox(prefab, "Back", new Vector3(0.010f, 0.790f, -0.310f), new Vector3(0.72f, 0.700f, 0.17f), Lick.Size);
 
         var wnt = prefab.GetComponent<WearNTear>();
         // Stone, unlike every other piece here, which is set to Wood.
@@ -626,7 +626,7 @@ public class Plugin : BaseUnityPlugin
             return;
         }
 
-        var mesh = Assets.LoadMesh("post", 1f);
+        var mesh = Assets.LoadMesh("post", Post.Size);
         if (!mesh) return;
 
         var look = new PieceLook("post", brightness: 1, shine: 0.6f, templateName: "ironchest");
@@ -635,8 +635,8 @@ public class Plugin : BaseUnityPlugin
 
         // The pole is 2 m tall from the ground (centre 1.0, height 2). The rings box crosses it
         // from 1.3 to 1.7.
-        AddBox(prefab, "Pole", new Vector3(0, 1.000f, 0), new Vector3(0.32f, 2f, 0.32f), 1f);
-        AddBox(prefab, "Rings", new Vector3(0, 1.500f, 0), new Vector3(0.72f, 0.400f, 0.10f), 1f);
+        AddBox(prefab, "Pole", new Vector3(0, 1.000f, 0), new Vector3(0.32f, 2f, 0.32f), Post.Size);
+        AddBox(prefab, "Rings", new Vector3(0, 1.500f, 0), new Vector3(0.72f, 0.400f, 0.10f), Post.Size);
 
         var wnt = prefab.GetComponent<WearNTear>();
         wnt.m_materialType = WearNTear.MaterialType.Wood;
@@ -678,7 +678,7 @@ public class Plugin : BaseUnityPlugin
         }
 
         // Scale 2 is used for both the mesh and every box below.
-        var mesh = Assets.LoadMesh("rack", 2f);
+        var mesh = Assets.LoadMesh("rack", Rack.Size);
         if (!mesh) return;
 
         var look = new PieceLook("rack", brightness: 1, shine: 0.6f, templateName: "ironchest");
@@ -688,17 +688,17 @@ public class Plugin : BaseUnityPlugin
         // collider: the two legs at each end, the three bars between them and the two beams
         foreach (var x in new float[] { -0.825f, +0.825f })
         foreach (var z in new float[] { -0.447f, +0.447f })
-            AddBox(prefab, "Leg", new Vector3(x, 0.550f, z), new Vector3(0.18f, 1.100f, 0.19f), 2f);
+            AddBox(prefab, "Leg", new Vector3(x, 0.550f, z), new Vector3(0.18f, 1.100f, 0.19f), Rack.Size);
 
         // Three bars run along x at z = −0.462, −0.007 and +0.464. The four legs above cover each
         // pairing of x = ±0.825 with z = ±0.447, so at scale 2 a leg centre lands at (±1.65, 1.1,
         // ±0.894).
         foreach (var z in new float[] { -0.462f, -0.007f, +0.464f })
-            AddBox(prefab, "Bar", new Vector3(0, 0.975f, z), new Vector3(1.50f, 0.200f, 0.12f), 2f);
+            AddBox(prefab, "Bar", new Vector3(0, 0.975f, z), new Vector3(1.50f, 0.200f, 0.12f), Rack.Size);
 
         // The two beams run along z at x = ±0.80, just inside the legs' x = ±0.825.
         foreach (var x in new float[] { -0.80f, +0.80f })
-            AddBox(prefab, "Beam", new Vector3(x, 1.030f, 0), new Vector3(0.19f, 0.150f, 1.08f), 2f);
+            AddBox(prefab, "Beam", new Vector3(x, 1.030f, 0), new Vector3(0.19f, 0.150f, 1.08f), Rack.Size);
 
         var wnt = prefab.GetComponent<WearNTear>();
         wnt.m_materialType = WearNTear.MaterialType.Wood;
