@@ -115,8 +115,7 @@ namespace EvlaLio
 
 			// Once for the lot.
 			var localization = LocalizationManager.Instance.GetLocalization();
-			string english_language = "English";
-			localization.AddTranslation(ref english_language, english);
+			localization.AddTranslation("English", english);
 
 			Plugin.Log.LogInfo(count + " jerkies added for Læraðr's Rack.");
 		}

@@ -109,7 +109,7 @@ public class Plugin : BaseUnityPlugin
 
     private void Awake()
     {
-        EvlaLio.Plugin.Log = Logger;
+        Log = Logger;
         // Assets are looked up in an assets folder next to the plugin's file. If the location has
         // no directory part, the fallback is a bare relative assets path.
         Assets.Dir = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Info.Location) ?? "", "assets");

@@ -16,7 +16,6 @@ using Jotunn.Managers;
 using Jotunn.Extensions;
 using Jotunn.Utils;
 using HarmonyLib;
-using EvlaLio;
 
 namespace EvlaLio;
 
@@ -279,7 +278,7 @@ public class Post : MonoBehaviour, Hoverable, Interactable
     }
 
     // The animals tied here, which come and go, and each one's rope.
-    readonly List<Post.Rope> ropes = new();
+    readonly List<Rope> ropes = new();
 
     /// <summary>
     /// Headless servers draw nothing, so they skip this. The rescan is throttled to every 0.5 s
@@ -288,7 +287,7 @@ public class Post : MonoBehaviour, Hoverable, Interactable
     /// </summary>
     void Update()
     {
-        if (GUIManagerHeadless())
+        if (GUIManager.IsHeadless())
             return;
         if (Time.time < nextScan)
         {
@@ -812,8 +811,6 @@ public class Post : MonoBehaviour, Hoverable, Interactable
         return ropeLook;
     }
 
-    private static bool GUIManagerHeadless() => GUIManager.IsHeadless();
-
     // Run by the animal's owner: it stops following, and patrols a spot beside the post.
     static void Tie(Tameable tame, ZNetView nview, ZDOID post, ZDOID player)
     {
@@ -913,11 +910,10 @@ public class Post : MonoBehaviour, Hoverable, Interactable
             {
                 return;
             }
-            Tameable tame = __instance;
             nview.Register<ZDOID, ZDOID>("PotatoTie",
-                (_, post, player) => Post.Tie(tame, nview, post, player));
+                (_, post, player) => Post.Tie(__instance, nview, post, player));
             nview.Register<ZDOID, ZDOID>("PotatoUntie",
-                (_, post, player) => Post.Untie(tame, nview, post, player));
+                (_, post, player) => Post.Untie(__instance, nview, post, player));
         }
     }
 

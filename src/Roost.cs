@@ -21,7 +21,7 @@ namespace EvlaLio
         internal const float Size = 1.3f;
         private const float CubbyFloor = 0.25f;    // height of the inside floor, in units of Size
         private const float CubbyZ = 0.05f;        // the back-to-front centre of the floor, in units of Size
-        private const float MaxShownPerCubby = 4f; // visible eggs; the count comes from the stock
+        private const int MaxShownPerCubby = 4;    // visible eggs; the count comes from the stock
         private const float EggLength = 0.12f;     // the egg is shown at a fixed, small size
 
         // Seconds between the warming starts of eggs that are queued to hatch.
@@ -51,7 +51,7 @@ namespace EvlaLio
         private float nextCheck;           // when the egg list is next compared with the shown one
         private float nextGather;          // when the roost next gathers and hatches
 
-        private bool Valid => (bool)view && view.IsValid();
+        private bool Valid => view && view.IsValid();
 
         private bool Gathering => Valid && !view.GetZDO().GetBool(OffKey, false);
 
@@ -282,7 +282,7 @@ namespace EvlaLio
             ZDOID self = view.GetZDO().m_uid;
             float heading = 0f;
             System.Random random = new System.Random((int)(self.ID * 31u) + self.UserID.GetHashCode());
-            var laid = stock.Entries.SelectMany(entry => Enumerable.Repeat(entry.Key, entry.Value)).Take(CubbyX.Length * (int)MaxShownPerCubby).ToList();
+            var laid = stock.Entries.SelectMany(entry => Enumerable.Repeat(entry.Key, entry.Value)).Take(CubbyX.Length * MaxShownPerCubby).ToList();
             for (int i = 0; i < laid.Count; i++)
             {
                 if (!Split(laid[i], out string prefab, out int quality))
@@ -297,8 +297,8 @@ namespace EvlaLio
                 GameObject shown = Instantiate(item, eggModels.transform, false);
                 Looks.Restore(item, shown);
                 Trough.Strip(shown);
-                int cubby = i / (int)MaxShownPerCubby;
-                int slot = i % (int)MaxShownPerCubby;
+                int cubby = i / MaxShownPerCubby;
+                int slot = i % MaxShownPerCubby;
 
                 Quaternion stand = Quaternion.Euler(0f, (float)random.NextDouble() * 360f, 0f) * Quaternion.Euler(90f, 0f, 0f);
                 shown.transform.localRotation = stand;
