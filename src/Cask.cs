@@ -144,11 +144,11 @@ namespace EvlaLio
             if (!view.IsOwner()) return;
             List<Batch> batches = Read();
             bool changed = false;
-            long now2 = ZNet.instance.GetTime().Ticks;
+            long ticks = ZNet.instance.GetTime().Ticks;
             for (int i = 0; i < batches.Count; i++)
             {
                 if (Ready(batches[i])) continue;
-                batches[i] = new Batch { Prefab = batches[i].Prefab, Start = now2 };
+                batches[i] = new Batch { Prefab = batches[i].Prefab, Start = ticks };
                 changed = true;
             }
             if (changed) Write(batches);

@@ -174,11 +174,11 @@ internal static class Feeding
       sparkles.gameObject.SetActive(false);
     }
 
-    if (bite.TryGetComponent(out ParticleSystem player))
+    if (bite.TryGetComponent(out ParticleSystem particles))
     {
       // Stops the system and its children and clears particles already emitted; the renderer is
       // also disabled so nothing is left drawn.
-      player.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
+      particles.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
       if (bite.TryGetComponent(out ParticleSystemRenderer renderer))
       {
         renderer.enabled = false;

@@ -106,12 +106,12 @@ internal static class Hanging
 
     // If the game's orientation reaches at least 90 percent of the fullest scale, only the game's orientations
     // are considered; otherwise every candidate within 0.03 of the fullest scale is.
-    bool anyGrazing = false;
+    bool gameNearlyFull = false;
     foreach ((float Scale, bool Game, float Broad, Quaternion Rotation, Vector3 Low, Vector3 High) candidate in candidates)
     {
       if (candidate.Game && candidate.Scale >= fullest * 0.9f)
       {
-        anyGrazing = true;
+        gameNearlyFull = true;
       }
     }
 
@@ -121,8 +121,8 @@ internal static class Hanging
       (float Scale, bool Game, float Broad, Quaternion Rotation, Vector3 Low, Vector3 High) candidate = candidates[i];
       // With a fullest scale of 0.8, a game candidate at 0.75 clears 0.72, so only game candidates
       // stay. Otherwise, anything at 0.77 or above stays.
-      bool grazing = anyGrazing ? candidate.Game && candidate.Scale >= fullest * 0.9f : candidate.Scale >= fullest - 0.03f;
-      if (!grazing)
+      bool considered = gameNearlyFull ? candidate.Game && candidate.Scale >= fullest * 0.9f : candidate.Scale >= fullest - 0.03f;
+      if (!considered)
       {
         continue;
       }
@@ -158,24 +158,24 @@ internal static class Hanging
   /// </summary>
   private static Quaternion AxisDown(int axis, int sign)
   {
-    Vector3[] from = new Vector3[3];
+    Vector3[] to = new Vector3[3];
     // The two axes other than the longest, in index order: for axis 1 they are 0 and 2.
     int broad = axis == 0 ? 1 : 0, last = axis == 2 ? 1 : 2;
-    // from[i] is where local axis i should end up. The default sign of -1 sends the long axis
+    // to[i] is where local axis i should end up. The default sign of -1 sends the long axis
     // straight up, and a sign of 1 sends it down.
-    from[axis] = new Vector3(0f, -sign, 0f);
-    from[broad] = Vector3.right;
-    from[last] = Vector3.forward;
+    to[axis] = new Vector3(0f, -sign, 0f);
+    to[broad] = Vector3.right;
+    to[last] = Vector3.forward;
 
     // Flipping the last axis keeps the frame right-handed.
-    if (Vector3.Dot(Vector3.Cross(from[0], from[1]), from[2]) < 0f)
+    if (Vector3.Dot(Vector3.Cross(to[0], to[1]), to[2]) < 0f)
     {
-      from[last] = -from[last];
+      to[last] = -to[last];
     }
 
-    // Since the frame is orthonormal and right-handed, the rotation looking along from[2] with up
-    // from[1] sends each local axis to its entry.
-    return Quaternion.LookRotation(from[2], from[1]);
+    // Since the frame is orthonormal and right-handed, the rotation looking along to[2] with up
+    // to[1] sends each local axis to its entry.
+    return Quaternion.LookRotation(to[2], to[1]);
   }
 
   /// <summary>The extent of a box's eight corners after turning them by the rotation.</summary>

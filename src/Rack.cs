@@ -663,7 +663,7 @@ namespace EvlaLio
 
             if (!Ready(hook))
             {
-                GameObject honey = Copy("Honey", holder.transform, out Bounds style);
+                GameObject honey = Copy("Honey", holder.transform, out Bounds honeyBounds);
 
                 HoneyRest.Pose[] hangs;
                 if (honey && HoneyRest.Poses.TryGetValue(hook.Meat, out hangs) && hangs.Length == Hooks)
@@ -674,7 +674,7 @@ namespace EvlaLio
                 }
                 else if (honey)
                 {
-                    Hanging.Fit placement = Anchor("Honey", honey, Hanging.Place(style, smallCurl, space, width, span, true, Hanging.SignFor("Honey")), smallCurl);
+                    Hanging.Fit placement = Anchor("Honey", honey, Hanging.Place(honeyBounds, smallCurl, space, width, span, true, Hanging.SignFor("Honey")), smallCurl);
                     Apply(honey, placement, HoneyHeight / Mathf.Max(placement.High.y - placement.Low.y, 0.001f), smallCurl);
                 }
 
@@ -718,19 +718,19 @@ namespace EvlaLio
                                 float scale = placement.Scale * JerkyScale;
                                 Vector3 position = tilt * (placement.Position * JerkyScale);
 
-                                Vector3 plume = new Vector3(0f, float.NegativeInfinity, 0f);
+                                Vector3 highest = new Vector3(0f, float.NegativeInfinity, 0f);
                                 foreach (Vector3 point in pts)
                                 {
                                     Vector3 q = position + rotation * (point * scale);
-                                    if (q.y > plume.y)
+                                    if (q.y > highest.y)
                                     {
-                                        plume = q;
+                                        highest = q;
                                     }
                                 }
 
                                 model.transform.localRotation = rotation;
                                 model.transform.localScale = model.transform.localScale * scale;
-                                model.transform.localPosition = position + floor - plume + new Vector3((which - 0.5f) * 0.04f * 2f, 0f, 0f);
+                                model.transform.localPosition = position + floor - highest + new Vector3((which - 0.5f) * 0.04f * 2f, 0f, 0f);
                                 continue;
                             }
                         }
@@ -761,7 +761,7 @@ namespace EvlaLio
 
             List<Vector3> acc = new List<Vector3>();
             Vector3 scale = copy.transform.localScale;
-            Matrix4x4 world = copy.transform.worldToLocalMatrix;
+            Matrix4x4 toCopy = copy.transform.worldToLocalMatrix;
             foreach (MeshFilter part in copy.GetComponentsInChildren<MeshFilter>(true))
             {
                 if (!IsShown(part.transform, copy.transform))
@@ -776,7 +776,7 @@ namespace EvlaLio
                     break;
                 }
 
-                Matrix4x4 m = world * part.transform.localToWorldMatrix;
+                Matrix4x4 m = toCopy * part.transform.localToWorldMatrix;
                 foreach (Vector3 p in mesh.vertices)
                 {
                     acc.Add(Vector3.Scale(m.MultiplyPoint3x4(p), scale));

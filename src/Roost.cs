@@ -302,7 +302,7 @@ namespace EvlaLio
 
                 Quaternion stand = Quaternion.Euler(0f, (float)random.NextDouble() * 360f, 0f) * Quaternion.Euler(90f, 0f, 0f);
                 shown.transform.localRotation = stand;
-                float sink = 0f; float @base = 0.096f;
+                float sink = 0f; float eggSize = 0.096f;
                 if (Trough.LocalBounds(shown, out Bounds bounds))
                 {
                     Vector3 size = Vector3.Scale(bounds.size, shown.transform.localScale);
@@ -312,7 +312,7 @@ namespace EvlaLio
                     {
                         float scale = EggLength / length;
                         shown.transform.localScale *= scale;
-                        @base = (length + width) / 2f * scale;
+                        eggSize = (length + width) / 2f * scale;
                         if (!eggSizeLogged)
                         {
                             eggSizeLogged = true;
@@ -331,8 +331,8 @@ namespace EvlaLio
                 {
                     heading = (float)random.NextDouble() * 360f; // a fresh cluster
                 }
-                Vector3 lay = Quaternion.Euler(0f, heading, 0f) * (Clutch[slot] * @base * 0.9f);
-                float jitter = @base * 0.08f;
+                Vector3 lay = Quaternion.Euler(0f, heading, 0f) * (Clutch[slot] * eggSize * 0.9f);
+                float jitter = eggSize * 0.08f;
                 float x = (CubbyX[cubby] * Size) + lay.x + (float)(random.NextDouble() - 0.5) * jitter;
                 float z = (CubbyZ * Size + lay.z) + (float)(random.NextDouble() - 0.5) * jitter;
                 shown.transform.localPosition = new Vector3(x, CubbyFloor * Size - sink, z);

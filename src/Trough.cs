@@ -182,10 +182,10 @@ public class Trough : MonoBehaviour, Hoverable, Interactable
 
     private static ItemDrop.ItemData Item(GameObject prefab, int count)
     {
-        var shared = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-        shared.m_dropPrefab = prefab;
-        shared.m_stack = count;
-        return shared;
+        var data = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+        data.m_dropPrefab = prefab;
+        data.m_stack = count;
+        return data;
     }
 
     // The trough breaking spills everything around its base
@@ -352,21 +352,21 @@ public class Trough : MonoBehaviour, Hoverable, Interactable
         high *= shrink;
 
         // Keep the model inside the bowl: the range of positions where it touches neither end, and neither side.
-        float westOfCross = -InnerHalfLength - low.x;
-        float eastOfCross = InnerHalfLength - high.x;
-        float house = westOfCross <= eastOfCross
-            ? Mathf.Clamp(wantX, westOfCross, eastOfCross)
-            : (westOfCross + eastOfCross) / 2f;
+        float minX = -InnerHalfLength - low.x;
+        float maxX = InnerHalfLength - high.x;
+        float x = minX <= maxX
+            ? Mathf.Clamp(wantX, minX, maxX)
+            : (minX + maxX) / 2f;
 
-        float southOfCross = -InnerHalfWidth - low.z;
-        float northOfCross = InnerHalfWidth - high.z;
-        float deep = southOfCross <= northOfCross
-            ? Mathf.Lerp(southOfCross, northOfCross, sideways)
-            : (southOfCross + northOfCross) / 2f;
+        float minZ = -InnerHalfWidth - low.z;
+        float maxZ = InnerHalfWidth - high.z;
+        float z = minZ <= maxZ
+            ? Mathf.Lerp(minZ, maxZ, sideways)
+            : (minZ + maxZ) / 2f;
 
         copy.transform.localScale = scale * shrink;
         copy.transform.localRotation = orientation;
-        copy.transform.localPosition = new Vector3(house, FloorTop - low.y - (high.y - low.y) * SinkIn, deep);
+        copy.transform.localPosition = new Vector3(x, FloorTop - low.y - (high.y - low.y) * SinkIn, z);
     }
 
     private static bool Shown(Transform part, Transform root)
