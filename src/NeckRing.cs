@@ -13,10 +13,10 @@ namespace EvlaLio
             public Vector3 Center;
 
             //! sideways across the path
-            public Vector3 A;
+            public Vector3 U;
 
             //! the other way across the path
-            public Vector3 C;
+            public Vector3 V;
 
             //! how far it reaches, per angle
             public float[] Radii;
@@ -751,8 +751,8 @@ namespace EvlaLio
             {
                 At = where,
                 Round = Length(hull),
-                A = u,
-                C = v,
+                U = u,
+                V = v,
                 Center = Vector3.Lerp(from, to, where) + u * middle.x + v * middle.y,
                 Radii = new float[bins]
             };

@@ -106,8 +106,8 @@ public class Post : MonoBehaviour, Hoverable, Interactable
         /// pose.
         /// </summary>
         public Vector3 LocalCenter;
-        public Vector3 LocalA;
-        public Vector3 LocalC;
+        public Vector3 LocalU;
+        public Vector3 LocalV;
         public float[]? Radii;
     }
 
@@ -229,9 +229,9 @@ public class Post : MonoBehaviour, Hoverable, Interactable
         if (alt)
         {
             List<Character> held = Tied();
-            foreach (Character held1 in held)
+            foreach (Character c in held)
             {
-                Send(held1, "PotatoUntie", Id, player.GetZDOID());
+                Send(c, "PotatoUntie", Id, player.GetZDOID());
             }
             return held.Count > 0;
         }
@@ -470,8 +470,8 @@ public class Post : MonoBehaviour, Hoverable, Interactable
             rope.Neck = spine;
             rope.Radii = fit.Radii;
             rope.LocalCenter = fit.Center;
-            rope.LocalA = fit.A;
-            rope.LocalC = fit.C;
+            rope.LocalU = fit.U;
+            rope.LocalV = fit.V;
             Plugin.Log.LogDebug(desc(fit.Round, fit.At, spine, down!, " (rest pose)."));
             rope.CollarMesh = new Mesh { name = "potato_post_collar" };
             rope.CollarMesh.MarkDynamic();
@@ -480,13 +480,13 @@ public class Post : MonoBehaviour, Hoverable, Interactable
         }
 
         Vector3 center;
-        Vector3 a;
-        Vector3 c;
+        Vector3 u;
+        Vector3 v;
         if (fit != null)
         {
             center = fit.Center;
-            a = fit.A;
-            c = fit.C;
+            u = fit.U;
+            v = fit.V;
             rope.Radii = fit.Radii;
             // The collar rides on whichever bone the fit lies nearer. At 0.3 of the way from spine
             // to down rides on spine; at 0.7 it rides on down.
@@ -504,15 +504,15 @@ public class Post : MonoBehaviour, Hoverable, Interactable
                 along = animal.transform.forward;
             }
             along.Normalize();
-            // a and c are perpendicular to along and to each other. If along lies on the body's up
-            // axis, world right is crossed instead so a is not zero.
-            a = Vector3.Cross(along, animal.transform.up);
-            if (a.sqrMagnitude < 0.0001f)
+            // u and v are perpendicular to along and to each other. If along lies on the body's up
+            // axis, world right is crossed instead so u is not zero.
+            u = Vector3.Cross(along, animal.transform.up);
+            if (u.sqrMagnitude < 0.0001f)
             {
-                a = Vector3.Cross(along, Vector3.right);
+                u = Vector3.Cross(along, Vector3.right);
             }
-            a.Normalize();
-            c = Vector3.Cross(along, a).normalized;
+            u.Normalize();
+            v = Vector3.Cross(along, u).normalized;
             // Every bin gets 0.26 of the character's radius, kept between 0.08 and 0.38 m. A
             // radius of 0.5 gives 0.13; a radius of 2 gives 0.52, clamped to 0.38.
             rope.Radii = Enumerable.Repeat(Mathf.Clamp(animal.GetRadius() * 0.26f, 0.08f, 0.38f), Bins).ToArray();
@@ -520,8 +520,8 @@ public class Post : MonoBehaviour, Hoverable, Interactable
                 + " no outline found round the " + how + ", plain ring.");
         }
         rope.LocalCenter = rope.Neck!.InverseTransformPoint(center);
-        rope.LocalA = rope.Neck.InverseTransformDirection(a);
-        rope.LocalC = rope.Neck.InverseTransformDirection(c);
+        rope.LocalU = rope.Neck.InverseTransformDirection(u);
+        rope.LocalV = rope.Neck.InverseTransformDirection(v);
 
         rope.CollarMesh = new Mesh { name = "potato_post_collar" };
         rope.CollarMesh.MarkDynamic();
@@ -574,8 +574,8 @@ public class Post : MonoBehaviour, Hoverable, Interactable
             // point that faces the post most.
             if (rope.Neck && rope.CollarMesh != null)
             {
-                Vector3 side = rope.Neck.TransformDirection(rope.LocalA).normalized;
-                Vector3 up = rope.Neck.TransformDirection(rope.LocalC).normalized;
+                Vector3 side = rope.Neck.TransformDirection(rope.LocalU).normalized;
+                Vector3 up = rope.Neck.TransformDirection(rope.LocalV).normalized;
                 // The normal to the collar's plane. The direction to the ring is flattened into
                 // that plane, so the bulge stays in the collar; if the ring lies along the normal,
                 // the collar bulges sideways instead.
@@ -585,7 +585,7 @@ public class Post : MonoBehaviour, Hoverable, Interactable
 
                 // Bins + 1 points, the last one repeating bin 0, so the tube closes. Each angle is
                 // taken at the middle of its bin.
-                Vector3[] ring3 = new Vector3[Bins + 1];
+                Vector3[] collarPoints = new Vector3[Bins + 1];
                 float high = -2f;
                 for (int b = 0; b <= Bins; b++)
                 {
@@ -596,17 +596,17 @@ public class Post : MonoBehaviour, Hoverable, Interactable
                     // It is the full 0.045 m straight at the post, about 0.0007 m at 60 degrees
                     // off, and none on the far half.
                     float round = Mathf.Max(0f, facing);
-                    ring3[b] = tie + direction * (rope.Radii![b % Bins] + Pull * round * round * round * round * round * round);
+                    collarPoints[b] = tie + direction * (rope.Radii![b % Bins] + Pull * round * round * round * round * round * round);
                     // The point facing the post most becomes the rope's end. high starts below any
                     // possible dot product, so one point is always chosen.
                     if (facing > high)
                     {
                         high = facing;
-                        end = ring3[b];
+                        end = collarPoints[b];
                     }
                 }
                 // The collar is the same rope tube, laid round the ring of points.
-                Tube(rope.CollarMesh!, ring3, rope.Collar!.transform);
+                Tube(rope.CollarMesh!, collarPoints, rope.Collar!.transform);
             }
 
             // A line between the two: a curve that hangs when there is slack in it.

@@ -265,11 +265,11 @@ public class PostTests
         Assert.InRange(fit.Round, 2f * Mathf.PI * R * 0.97f, 2f * Mathf.PI * R * 1.01f);
         Assert.InRange(fit.Center.z, 4.69f, 5.31f);
         // The ring lies across the tube and on its skin all the way round.
-        Assert.True(Mathf.Abs(Vector3.Dot(fit.A, Vector3.forward)) < 0.01f && Mathf.Abs(Vector3.Dot(fit.C, Vector3.forward)) < 0.01f);
+        Assert.True(Mathf.Abs(Vector3.Dot(fit.U, Vector3.forward)) < 0.01f && Mathf.Abs(Vector3.Dot(fit.V, Vector3.forward)) < 0.01f);
         for (int i = 0; i < fit.Radii.Length; i++)
         {
             float angle = (i + 0.5f) * Mathf.PI * 2f / fit.Radii.Length;
-            var p = fit.Center + (fit.A * Mathf.Cos(angle) + fit.C * Mathf.Sin(angle)) * fit.Radii[i];
+            var p = fit.Center + (fit.U * Mathf.Cos(angle) + fit.V * Mathf.Sin(angle)) * fit.Radii[i];
             Assert.InRange(new Vector2(p.x - 5f, p.y - 0.8f).magnitude, R * 0.95f, R * 1.03f);
         }
     }
