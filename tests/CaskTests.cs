@@ -1,4 +1,4 @@
-// Jobs 12–14: the cask adds mead bases, brews and taps them, shows and drops them.
+// The cask adds mead bases, brews and taps them, shows and drops them.
 using System;
 using System.IO;
 using System.Linq;

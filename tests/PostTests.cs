@@ -1,4 +1,4 @@
-// Jobs 15–19: the salt lick keeps tamed animals fed; the hitching post ties, unties, holds and ropes them.
+// The salt lick keeps tamed animals fed; the hitching post ties, unties, holds and ropes them.
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;

@@ -1,4 +1,4 @@
-// Jobs 20–23: jerky, hang, dry and take, show; then Hanging.Place's choices and Rack.Anchor.
+// The rack: jerky, hang, dry and take, show; then Hanging.Place's choices and Rack.Anchor.
 using System.Linq;
 using BepInEx.Logging;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// Jobs 8–11: the roost gathers, hands out, hatches and shows eggs.
+// The roost gathers, hands out, hatches and shows eggs.
 using System.Linq;
 using UnityEngine;
 using Xunit;

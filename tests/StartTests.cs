@@ -1,4 +1,4 @@
-// Jobs 1–3: load, carry over, enabled.
+// Start and settings: load, carry over, enabled.
 using System.IO;
 using System.Linq;
 using BepInEx.Logging;

@@ -1,4 +1,4 @@
-// Jobs 4–7: the trough filled, emptied, feeding the animals and shown; then its stock, route and bowl rules.
+// The trough filled, emptied, feeding the animals and shown; then its stock, route and bowl rules.
 using System.Linq;
 using UnityEngine;
 using Xunit;
